@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using StartMenuScanner.StartMenuScanner;
+using Windows.Management.Deployment;
+
+namespace StartMenuScanner.StoreScanner
+{
+    /// <summary>
+    /// Collects startup and WinX shortcuts and returns them as a JSON array for the settings tool.
+    /// </summary>
+    public class DesktopStartApp
+    {
+        public class DesktopStartAppItem
+        {
+            public string Name { get; set; }
+            public string ExePath { get; set; }
+            public string SignFlag { get; set; }
+            public string FirstSeenTime { get; set; }
+        }
+
+        /// <summary>
+        /// Always returns valid JSON; on an exception it returns the items gathered before the
+        /// failure, which may be "[]".
+        /// </summary>
+        public static string GetAllStartApp()
+        {
+            List<DesktopStartAppItem> desktopStartExesInfo = new List<DesktopStartAppItem>();
+
+            try
+            {
+                List<string> explorerStartMenuProgramsPath = new List<string>()
+                {
+                    EnvironmentPath.AllUserStartMenuProgramsDir,
+                    EnvironmentPath.UserStartMenuProgramsDir
+                };
+
+                string userPath = EnvironmentPath.UserStartMenuPath;
+                string message = string.Format("<explorer scan path> {0}", userPath);
+                Logging.Logger.Log(Logging.Logger.LogSeverity.Info, message);
+
+                //1.Desktop Start up App
+                foreach (var startMenuPath in explorerStartMenuProgramsPath)
+                {
+                    // Each start menu Programs folder, for all users and for the current user, has
+                    // its own StartUp subfolder.
+                    string allUsersPath = Path.Combine(startMenuPath, "StartUp");
+                    if (Directory.Exists(allUsersPath))
+                    {
+                        GetDesktopStartUpApp(ref desktopStartExesInfo, allUsersPath);
+                    }
+                }
+
+                //2.WinX kind App
+                string winXMenuPrograms = EnvironmentPath.UserWinxUsersDir + "\\AppsFolder";
+                if (Directory.Exists(winXMenuPrograms))
+                {
+                    GetDesktopStartUpApp(ref desktopStartExesInfo, winXMenuPrograms);
+                }
+            }
+            catch (Exception e)
+            {
+                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "GetDesktopStartApp Has An Exeption: " + e.Message);
+            }
+
+
+
+            return Newtonsoft.Json.JsonConvert.SerializeObject(desktopStartExesInfo);
+        }
+
+        private static void GetDesktopStartUpApp(ref List<DesktopStartAppItem> desktopStartExesInfo, string path)
+        {
+            // Subfolders are included, and a folder that throws here aborts every scan step after
+            // it.
+            string[] files = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories);
+
+            foreach (var file in files)
+            {
+                if (file == null)
+                {
+                    continue;
+                }
+
+                var extention = Path.GetExtension(file);
+                // The extension test is case-sensitive, so ".LNK" or ".URL" files are skipped.
+                if (extention != ".url" && extention != ".lnk")
+                {
+                    continue;
+                }
+
+                var shortcutInfo = WinShortcut.ParseShortcut(file);
+                if (shortcutInfo == null || string.IsNullOrEmpty(shortcutInfo.TargetPath))
+                    continue;
+
+                // Name holds the shortcut arguments, not a display name; SignFlag is never set and
+                // serializes as null.
+                desktopStartExesInfo.Add(new DesktopStartAppItem()
+                    {
+                        Name = shortcutInfo.Arguments ?? string.Empty,
+                        ExePath = shortcutInfo.TargetPath ?? string.Empty,
+                        FirstSeenTime = ((DateTimeOffset)File.GetCreationTime(file)).ToUnixTimeSeconds().ToString()
+                    }
+                );
+            }
+        }
+    }
+}
