@@ -89,8 +89,8 @@ namespace Evritra.VantageService.InstallerHelper
             Logger.Info("Install-param-cmd: " + _launchParam.Command + " TempFolder: " + _launchParam.TempFolder +
                         "   InstallFolder:" + _launchParam.InstallFolder + "  InstParam:" + _launchParam.InstParam);
             Installer.Install(_launchParam.TempFolder, _launchParam.InstallFolder, _launchParam.InstParam);
-            InstallStatemachine.Instance.Fire(InstallStateTrigger.ActionDone);
             SetInstallState();
+            InstallStatemachine.Instance.Fire(InstallStateTrigger.ActionDone);
         }
 
         /// <summary>

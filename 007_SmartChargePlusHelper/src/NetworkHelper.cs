@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Contexts;
 using System.Windows.Forms;
 using System.Security.AccessControl;
 using Evritra.VantageService.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.Vantage.RpcServer;
 using System.ServiceProcess;
 

@@ -1,6 +1,7 @@
 using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Newtonsoft.Json;
 using System;
 using System.IO;

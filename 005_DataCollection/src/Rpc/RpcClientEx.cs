@@ -4,6 +4,7 @@ namespace DataCollection.Rpc
     using System.Text;
     using System.Threading.Tasks;
     using Evritra.VantageService.Utilities;
+    using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
     /// <summary>
     /// Wraps the channel client so callers get a task-based call and a call that forwards progress

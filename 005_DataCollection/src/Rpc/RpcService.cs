@@ -3,6 +3,7 @@ namespace DataCollection.Rpc
     using System;
     using System.Threading;
     using Evritra.VantageService.Utilities;
+    using LogUtil = Evritra.VantageService.Utilities.LogUtil;
     using Logging;
 
     /// <summary>

@@ -1,0 +1,117 @@
+// Stand-in for the vendor's background service: it does the host's part for the parts of this build
+// and no more.
+//   VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]
+// launches the installer helper (from a copy of this folder, as the helper may delete its own folder)
+// with that command line, then sends each line of standard input to it as a command of contract
+// VantageServiceInstall and prints the reply. When its input ends, it exits (the service exits) as
+// soon as the helper answers or has exited.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Evritra.Vantage;
+using Evritra.VantageService.Utilities.Contract;
+using Newtonsoft.Json;
+
+namespace VantageService
+{
+    internal static class Program
+    {
+        private const string InstallerHelperEndpoint = "0AFD4806-1684-4413-AF9E-355CCE12611B";
+
+        private static int Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == "installer")
+            {
+                return RunInstallerHelper(args.Skip(1).ToArray());
+            }
+
+            Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
+            return 2;
+        }
+
+        private static int RunInstallerHelper(string[] helperArgs)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "InstallerHelper-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+
+            var helper = Process.Start(new ProcessStartInfo("mono",
+                $"\"{Path.Combine(folder, "Evritra.VantageService.InstallerHelper.exe")}\" " +
+                string.Join(" ", helperArgs.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = folder,
+            });
+            Console.WriteLine($"InstallerHelper started, pid {helper.Id}");
+
+            var done = new ManualResetEvent(false);
+            helper.EnableRaisingEvents = true;
+            helper.Exited += (s, e) => done.Set();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    if (line.Trim().Length > 0)
+                    {
+                        Console.WriteLine("Reply: " + Send(line.Trim()));
+                    }
+                }
+
+                // The service exits, but not before the helper has passed its start.
+                while (!helper.HasExited && !Answers())
+                {
+                    Thread.Sleep(100);
+                }
+
+                done.Set();
+            }) { IsBackground = true }.Start();
+
+            done.WaitOne();
+            if (helper.HasExited)
+            {
+                Console.WriteLine($"InstallerHelper exited, code {helper.ExitCode}");
+            }
+
+            return 0;
+        }
+
+        private static bool Answers()
+        {
+            try
+            {
+                Send("GetStatus", 0);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for the helper's RPC server to listen.
+        /// </summary>
+        private static string Send(string command, int attempts = 100)
+        {
+            var request = JsonConvert.SerializeObject(new Request { Contract = "VantageServiceInstall", Command = command, Payload = string.Empty });
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return new RpcClient(InstallerHelperEndpoint).MakeRequest(request, null, null);
+                }
+                catch (SocketException) when (attempt < attempts)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
