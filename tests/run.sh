@@ -10,6 +10,7 @@ export MONO_IOMAP=all MONO_REGISTRY_PATH="$root/registry" TMPDIR="$root/tmp" \
   programdata="$root/ProgramData" PROGRAMDATA="$root/ProgramData" \
   XDG_CONFIG_HOME="$root/AppData/Roaming" XDG_DATA_HOME="$root/AppData/Local"
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+export HOME="$root/home" # Mono keeps HKCU under the home folder
 status=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/Tests.dll \
   -noappdomain | tee "$root/out" || status=$?

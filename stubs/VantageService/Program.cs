@@ -5,6 +5,8 @@
 // with that command line, then sends each line of standard input to it as a command of contract
 // VantageServiceInstall and prints the reply. When its input ends, it exits (the service exits) as
 // soon as the helper answers or has exited.
+//   VantageService.exe scan
+// creates the start-menu scanner and scans; it runs until its input ends.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -23,12 +25,23 @@ namespace VantageService
 
         private static int Main(string[] args)
         {
-            if (args.Length > 0 && args[0] == "installer")
+            switch (args.FirstOrDefault())
             {
-                return RunInstallerHelper(args.Skip(1).ToArray());
+                case "installer":
+                    return RunInstallerHelper(args.Skip(1).ToArray());
+                case "scan":
+                    // The scanner keeps rescanning hourly while the service runs.
+                    new global::StartMenuScanner.Entry.StartMenuScanner().Scan();
+                    Console.WriteLine("Start menu scanned");
+                    while (Console.ReadLine() != null)
+                    {
+                    }
+
+                    return 0;
             }
 
             Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
+            Console.Error.WriteLine("       VantageService.exe scan");
             return 2;
         }
 

@@ -9,7 +9,7 @@ namespace StartMenuScanner.StoreScanner
     /// <summary>
     /// Collects startup and WinX shortcuts and returns them as a JSON array for the settings tool.
     /// </summary>
-    public class DesktopStartApp
+    public partial class DesktopStartApp
     {
         public class DesktopStartAppItem
         {
@@ -17,55 +17,6 @@ namespace StartMenuScanner.StoreScanner
             public string ExePath { get; set; }
             public string SignFlag { get; set; }
             public string FirstSeenTime { get; set; }
-        }
-
-        /// <summary>
-        /// Always returns valid JSON; on an exception it returns the items gathered before the
-        /// failure, which may be "[]".
-        /// </summary>
-        public static string GetAllStartApp()
-        {
-            List<DesktopStartAppItem> desktopStartExesInfo = new List<DesktopStartAppItem>();
-
-            try
-            {
-                List<string> explorerStartMenuProgramsPath = new List<string>()
-                {
-                    EnvironmentPath.AllUserStartMenuProgramsDir,
-                    EnvironmentPath.UserStartMenuProgramsDir
-                };
-
-                string userPath = EnvironmentPath.UserStartMenuPath;
-                string message = string.Format("<explorer scan path> {0}", userPath);
-                Logging.Logger.Log(Logging.Logger.LogSeverity.Info, message);
-
-                //1.Desktop Start up App
-                foreach (var startMenuPath in explorerStartMenuProgramsPath)
-                {
-                    // Each start menu Programs folder, for all users and for the current user, has
-                    // its own StartUp subfolder.
-                    string allUsersPath = Path.Combine(startMenuPath, "StartUp");
-                    if (Directory.Exists(allUsersPath))
-                    {
-                        GetDesktopStartUpApp(ref desktopStartExesInfo, allUsersPath);
-                    }
-                }
-
-                //2.WinX kind App
-                string winXMenuPrograms = EnvironmentPath.UserWinxUsersDir + "\\AppsFolder";
-                if (Directory.Exists(winXMenuPrograms))
-                {
-                    GetDesktopStartUpApp(ref desktopStartExesInfo, winXMenuPrograms);
-                }
-            }
-            catch (Exception e)
-            {
-                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "GetDesktopStartApp Has An Exeption: " + e.Message);
-            }
-
-
-
-            return Newtonsoft.Json.JsonConvert.SerializeObject(desktopStartExesInfo);
         }
 
         private static void GetDesktopStartUpApp(ref List<DesktopStartAppItem> desktopStartExesInfo, string path)

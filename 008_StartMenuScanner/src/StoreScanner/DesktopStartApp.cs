@@ -18,7 +18,7 @@ namespace StartMenuScanner.StoreScanner
      * https://learn.microsoft.com/zh-cn/windows/uwp/packaging/how-to-create-desktop-extension-components
      * </summary>
      */
-    public class DesktopStartApp
+    public partial class DesktopStartApp
     {
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace StartMenuScanner.StoreScanner
                 @"HKCU:\Software\Microsoft\Windows\CurrentVersion\Run",
                 @"HKLM:\Software\Microsoft\Windows\CurrentVersion\Run",
                 @"HKLM:\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run",
-                @"HKLM:\Software\Wow6432Node\Microsoft\CurrentVersion\RunOnce"
+                @"HKLM:\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\RunOnce"
               };
             foreach (var path in startupPaths)
             {                

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Security.Principal;
 using System.Drawing.Imaging;
 using Microsoft.Win32;
-using Windows.Foundation;
 using static Logging.Logger;
 
 namespace StartMenuScanner.StoreScanner

@@ -2,7 +2,7 @@ using DataCollection.Helper;
 using Logging;
 using Newtonsoft.Json;
 using PowerPredictLib.Processes;
-using static StartMenuScanner.StartMenuScanner;
+using StartMenuScanner;
 using System;
 using System.Collections.Generic;
 using System.IO;

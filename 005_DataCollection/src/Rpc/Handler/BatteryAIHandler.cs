@@ -49,7 +49,7 @@ namespace DataCollection.Rpc.Handler
             try
             {
                 List<AppInfo> autoStartUpPath = new List<AppInfo>();
-                string startUpPath = UserFolderHelper.GetLocalAppDataPath()+ StartMenuScanner.EnvironmentPath.NECPCSettingsBatteryAIDir2+ "\\autoStartUp.json";
+                string startUpPath = UserFolderHelper.GetLocalAppDataPath()+ StartMenuScanner.StartMenuScanner.EnvironmentPath.NECPCSettingsBatteryAIDir2+ "\\autoStartUp.json";
                 Logger.Log(Logger.LogSeverity.Info, "GetStartupApps begin.");
                 // A missing file leaves the list empty, so no app counts as auto-start.
                 if (System.IO.File.Exists(startUpPath))
