@@ -54,6 +54,12 @@ namespace VantageService
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             }
 
+            // One helper at a time: an earlier one may still be serving the endpoint.
+            while (Answers())
+            {
+                Thread.Sleep(100);
+            }
+
             var helper = Process.Start(new ProcessStartInfo("mono",
                 $"\"{Path.Combine(folder, "Evritra.VantageService.InstallerHelper.exe")}\" " +
                 string.Join(" ", helperArgs.Select(a => "\"" + a + "\"")))
