@@ -1,8 +1,8 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using PowerPredictLib.Logging;
+using Logging;
 using System;
-using static PowerPredictLib.Logging.Logger;
+using static Logging.Logger;
 
 namespace PowerPredictLib
 {

@@ -384,7 +384,7 @@ namespace PowerPredictLib.Processes
 
                 // The check comes after the counters are read, so on AC the row is dropped but the
                 // counters have still advanced.
-                if (System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online)
+                if (Evritra.Devices.PowerStatus.PowerLineStatus == Evritra.Devices.PowerLineStatus.Online)
                 {
                     Logging.Logger.Log(Logging.Logger.LogSeverity.Info, "CombinedData AC Online.");
                     return;

@@ -15,7 +15,6 @@ using System.Data;
 using CALTETIXDataCollectionLib.Helper;
 using PowerPredictLib.TrainDebugger;
 using PowerPredictLib.NPU;
-using static PowerPredictLib.Process.ProcessMamager;
 
 namespace PowerPredictLib.Train
 {

@@ -11,12 +11,13 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Timers;
 using System.Windows.Forms;
+using powerStatus = Evritra.Devices.PowerStatus;
+using PowerLineStatus = Evritra.Devices.PowerLineStatus;
 
 namespace PowerPredictLib.Train
 {
     public class AITrain
     {
-        static PowerStatus powerStatus = SystemInformation.PowerStatus;
         static object train_locker = new object();
         public static Stopwatch stopwatch = new Stopwatch();
         public static Stopwatch power_stopwatch = new Stopwatch();

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace PowerPredictLib.Train
 {
-    public class BasicProcess
+    public static class BasicProcess
     {
         public static bool GetRandomBoolean(double probability)
         {
@@ -78,7 +78,7 @@ namespace PowerPredictLib.Train
             return builder.ToString();
         }
 
-        public static string SplitSuffix(string appName)
+        public static string SplitSuffix(this string appName)
         {
             // Appends the suffix without checking whether it is already present.
             return $"{appName}{Constant.service_suffix}";

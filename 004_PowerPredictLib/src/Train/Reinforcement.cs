@@ -1,7 +1,6 @@
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PowerPredictLib.Define;
 using PowerPredictLib.Helper;
 using PowerPredictLib.TrainDebugger;
 using System;
