@@ -5,6 +5,9 @@
 // with that command line, then sends each line of standard input to it as a command of contract
 // VantageServiceInstall and prints the reply. When its input ends, it exits (the service exits) as
 // soon as the helper answers or has exited.
+//   VantageService.exe serve
+// serves the service endpoint that the consent dialog calls (contract UwpDirect, command
+// SetRegistryValue: writes the registry value its payload names) until its standard input ends.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -13,13 +16,16 @@ using System.Net.Sockets;
 using System.Threading;
 using Evritra.Vantage;
 using Evritra.VantageService.Utilities.Contract;
+using Microsoft.Win32;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace VantageService
 {
     internal static class Program
     {
         private const string InstallerHelperEndpoint = "0AFD4806-1684-4413-AF9E-355CCE12611B";
+        private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
 
         private static int Main(string[] args)
         {
@@ -28,8 +34,66 @@ namespace VantageService
                 return RunInstallerHelper(args.Skip(1).ToArray());
             }
 
+            if (args.Length > 0 && args[0] == "serve")
+            {
+                return Serve();
+            }
+
             Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
+            Console.Error.WriteLine("       VantageService.exe serve");
             return 2;
+        }
+
+        private static int Serve()
+        {
+            var server = new RpcServer(ServiceEndpoint);
+            if (!server.Start(HandleServiceRequest))
+            {
+                Console.Error.WriteLine($"Endpoint {ServiceEndpoint} is served already");
+                return 1;
+            }
+
+            Console.WriteLine($"Serving {ServiceEndpoint}");
+            while (Console.ReadLine() != null)
+            {
+            }
+
+            server.Stop();
+            return 0;
+        }
+
+        private static bool HandleServiceRequest(string request, out string response, uint clientPid)
+        {
+            var reply = new Response();
+            try
+            {
+                var call = JsonConvert.DeserializeObject<Request>(request);
+                if (call.Contract != "UwpDirect" || call.Command != "SetRegistryValue")
+                {
+                    throw new NotSupportedException($"{call.Contract}/{call.Command}");
+                }
+
+                // Flushed at once, so the value is there for any process by the time the caller has the reply.
+                var model = JObject.Parse(call.Payload);
+                var path = (string)model["Path"];
+                var hive = path.Substring(0, path.IndexOf('\\'));
+                using (var key = (hive == "HKEY_CURRENT_USER" ? Registry.CurrentUser : Registry.LocalMachine).CreateSubKey(path.Substring(hive.Length + 1)))
+                {
+                    key.SetValue((string)model["key"], ((JValue)model["value"]).Value, model["registryValueKind"].ToObject<RegistryValueKind>());
+                    key.Flush();
+                }
+
+                Console.WriteLine($"SetRegistryValue {path} {model["key"]} = {model["value"]}");
+            }
+            catch (Exception ex)
+            {
+                reply.ErrorCode = 1;
+                reply.ErrorDesc = ex.Message;
+                Console.WriteLine("Refused: " + ex.Message);
+            }
+
+            response = reply.ToJson();
+            return true;
         }
 
         private static int RunInstallerHelper(string[] helperArgs)
