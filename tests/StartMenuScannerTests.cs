@@ -8,8 +8,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests
 {
     /// <summary>
