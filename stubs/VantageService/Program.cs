@@ -5,6 +5,9 @@
 // with that command line, then sends each line of standard input to it as a command of contract
 // VantageServiceInstall and prints the reply. When its input ends, it exits (the service exits) as
 // soon as the helper answers or has exited.
+//   VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]
+// calls METHOD of the hardware-scan plug-in (003) through IBaseContract with the payload, and each line
+// of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -12,6 +15,10 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Evritra.Vantage;
+using Evritra.Vantage.HardwareScanLegacy.Contracts;
+using Evritra.Vantage.HardwareScanLegacy.Modules;
+using Evritra.VantageService.Utilities.LogUtil;
+using Evritra.VantageService.Utilities.LogUtil.Writers;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;
 
@@ -28,8 +35,59 @@ namespace VantageService
                 return RunInstallerHelper(args.Skip(1).ToArray());
             }
 
+            if (args.Length > 1 && args[0] == "hardwarescan")
+            {
+                return RunHardwareScan(args[1], args.Length > 2 ? args[2] : string.Empty);
+            }
+
             Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
+            Console.Error.WriteLine("       VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]");
             return 2;
+        }
+
+        private static int RunHardwareScan(string method, string payload)
+        {
+            Logger.Setup(new FileWriter("VantageService"));
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    var words = line.Trim().Split(new[] { ' ' }, 2);
+                    if (words[0].Length > 0)
+                    {
+                        CallHardwareScan(words[0], words.Length > 1 ? words[1] : string.Empty);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+
+            return CallHardwareScan(method, payload) ? 0 : 2;
+        }
+
+        private static bool CallHardwareScan(string method, string payload)
+        {
+            IBaseContract contract = BaseContract.Instance;
+            Action<Response> progress = response => Console.WriteLine("Progress: " + response.Payload);
+            Tuple<int, string> result;
+            switch (method)
+            {
+                case "GetContractVersion": result = Tuple.Create(0, contract.GetContractVersion()); break;
+                case "GetStatus": result = Tuple.Create(0, contract.GetStatus(payload).Result); break;
+                case "GetPreScanInformation": result = Tuple.Create(0, contract.GetPreScanInformation(payload).Result); break;
+                case "GetItemsToScan": result = contract.GetItemsToScan(payload); break;
+                case "DoScan": result = Tuple.Create(0, contract.DoScan(payload, progress, new CLIConfig()).Result); break;
+                case "CancelScan": result = Tuple.Create(0, contract.CancelScan(payload).Result); break;
+                case "GetDevicesRecoverBadSectors": result = contract.GetDevicesRecoverBadSectors(); break;
+                case "DoRecoverBadSectors": result = Tuple.Create(0, contract.DoRecoverBadSectors(payload, progress).Result); break;
+                case "GetPreviousResults": result = Tuple.Create(0, contract.GetPreviousResults().Result); break;
+                case "GetScanLog": result = Tuple.Create(0, contract.GetScanLog(new ScanLogConfig()).Result); break;
+                default:
+                    Console.Error.WriteLine("unknown method " + method);
+                    return false;
+            }
+
+            Console.WriteLine($"{method} result {result.Item1}: {result.Item2}");
+            return true;
         }
 
         private static int RunInstallerHelper(string[] helperArgs)

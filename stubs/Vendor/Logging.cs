@@ -31,19 +31,19 @@ namespace Evritra.VantageService.Utilities.LogUtil
 {
     using Evritra.VantageService.Utilities.LogUtil.Writers;
 
-    public enum Level
-    {
-        Debug,
-        Info,
-        Warn,
-        Error,
-    }
-
     /// <summary>
     /// Writes nothing until <see cref="Setup"/> names its writer.
     /// </summary>
     public static class Logger
     {
+        public enum Level
+        {
+            Debug,
+            Info,
+            Warn,
+            Error,
+        }
+
         private static FileWriter _writer;
 
         public static void Setup(FileWriter writer) => _writer = writer;

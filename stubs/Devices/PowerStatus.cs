@@ -1,0 +1,50 @@
+// Stand-in for the battery power status of Windows (System.Windows.Forms.SystemInformation.PowerStatus,
+// which Mono does not implement): read from this machine's /sys/class/power_supply (or the folder that
+// POWER_SUPPLY_PATH names), or the state last given to SetState.
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Evritra.Devices
+{
+    public enum PowerLineStatus
+    {
+        Offline,
+        Online,
+        Unknown,
+    }
+
+    public static class PowerStatus
+    {
+        private static Tuple<PowerLineStatus, float> _state;
+
+        /// <summary>
+        /// Online where the machine has no supply that says otherwise (a desktop).
+        /// </summary>
+        public static PowerLineStatus PowerLineStatus => _state?.Item1 ??
+            (Supplies("Mains").Any(s => Read(s, "online") == "0") && Supplies("Battery").Any() ? PowerLineStatus.Offline : PowerLineStatus.Online);
+
+        /// <summary>
+        /// From 0 to 1; 1 where the machine has no battery.
+        /// </summary>
+        public static float BatteryLifePercent => _state?.Item2 ??
+            Supplies("Battery").Select(s => float.Parse(Read(s, "capacity")) / 100).DefaultIfEmpty(1).First();
+
+        public static void SetState(PowerLineStatus lineStatus, float batteryLifePercent)
+        {
+            _state = Tuple.Create(lineStatus, batteryLifePercent);
+        }
+
+        private static string[] Supplies(string type)
+        {
+            var root = Environment.GetEnvironmentVariable("POWER_SUPPLY_PATH") ?? "/sys/class/power_supply";
+            return Directory.Exists(root) ? Directory.GetDirectories(root).Where(s => Read(s, "type") == type).ToArray() : new string[0];
+        }
+
+        private static string Read(string supply, string name)
+        {
+            var file = Path.Combine(supply, name);
+            return File.Exists(file) ? File.ReadAllText(file).Trim() : null;
+        }
+    }
+}
