@@ -10,6 +10,9 @@
 //   VantageService.exe serve
 // serves the service endpoint that the consent dialog calls (contract UwpDirect, command
 // SetRegistryValue: writes the registry value its payload names) until its standard input ends.
+//   VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]
+// calls METHOD of the hardware-scan plug-in (003) through IBaseContract with the payload, and each line
+// of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -17,6 +20,10 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Evritra.Vantage;
+using Evritra.Vantage.HardwareScanLegacy.Contracts;
+using Evritra.Vantage.HardwareScanLegacy.Modules;
+using Evritra.VantageService.Utilities.LogUtil;
+using Evritra.VantageService.Utilities.LogUtil.Writers;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -46,12 +53,60 @@ namespace VantageService
                     return 0;
                 case "serve":
                     return Serve();
+                case "hardwarescan" when args.Length > 1:
+                    return RunHardwareScan(args[1], args.Length > 2 ? args[2] : string.Empty);
             }
 
             Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
             Console.Error.WriteLine("       VantageService.exe scan");
             Console.Error.WriteLine("       VantageService.exe serve");
+            Console.Error.WriteLine("       VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]");
             return 2;
+        }
+
+        private static int RunHardwareScan(string method, string payload)
+        {
+            Logger.Setup(new FileWriter("VantageService"));
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    var words = line.Trim().Split(new[] { ' ' }, 2);
+                    if (words[0].Length > 0)
+                    {
+                        CallHardwareScan(words[0], words.Length > 1 ? words[1] : string.Empty);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+
+            return CallHardwareScan(method, payload) ? 0 : 2;
+        }
+
+        private static bool CallHardwareScan(string method, string payload)
+        {
+            IBaseContract contract = BaseContract.Instance;
+            Action<Response> progress = response => Console.WriteLine("Progress: " + response.Payload);
+            Tuple<int, string> result;
+            switch (method)
+            {
+                case "GetContractVersion": result = Tuple.Create(0, contract.GetContractVersion()); break;
+                case "GetStatus": result = Tuple.Create(0, contract.GetStatus(payload).Result); break;
+                case "GetPreScanInformation": result = Tuple.Create(0, contract.GetPreScanInformation(payload).Result); break;
+                case "GetItemsToScan": result = contract.GetItemsToScan(payload); break;
+                case "DoScan": result = Tuple.Create(0, contract.DoScan(payload, progress, new CLIConfig()).Result); break;
+                case "CancelScan": result = Tuple.Create(0, contract.CancelScan(payload).Result); break;
+                case "GetDevicesRecoverBadSectors": result = contract.GetDevicesRecoverBadSectors(); break;
+                case "DoRecoverBadSectors": result = Tuple.Create(0, contract.DoRecoverBadSectors(payload, progress).Result); break;
+                case "GetPreviousResults": result = Tuple.Create(0, contract.GetPreviousResults().Result); break;
+                case "GetScanLog": result = Tuple.Create(0, contract.GetScanLog(new ScanLogConfig()).Result); break;
+                default:
+                    Console.Error.WriteLine("unknown method " + method);
+                    return false;
+            }
+
+            Console.WriteLine($"{method} result {result.Item1}: {result.Item2}");
+            return true;
         }
 
         private static int Serve()
