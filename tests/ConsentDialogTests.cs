@@ -1,6 +1,8 @@
+extern alias consent;
+
 using System.Diagnostics;
 using System.IO;
-using DataCollection.Rpc;
+using consent::DataCollection.Rpc;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Xunit;

@@ -29,10 +29,7 @@ namespace Evritra.VantageService.Utilities.Contract
 
         public string ToJson() => JsonConvert.SerializeObject(this);
     }
-}
 
-namespace Evritra.VantageService.Utilities
-{
     public enum ResponseType
     {
         MqttOnly,
@@ -44,7 +41,10 @@ namespace Evritra.VantageService.Utilities
     {
         Succeeded = 0,
     }
+}
 
+namespace Evritra.VantageService.Utilities
+{
     public static class Serializer
     {
         public static T Deserialize<T>(string xml)

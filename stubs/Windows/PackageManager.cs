@@ -14,6 +14,8 @@ namespace Windows.Management.Deployment
         /// <summary>
         /// Every installed package: this stand-in keeps no per-user registrations.
         /// </summary>
+        public IEnumerable<ApplicationModel.Package> FindPackages() => FindPackagesForUser(null);
+
         public IEnumerable<ApplicationModel.Package> FindPackagesForUser(string userSecurityId)
         {
             var root = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\WindowsApps");
@@ -34,7 +36,13 @@ namespace Windows.ApplicationModel
         {
             _manifest.Load(Path.Combine(folder, "AppxManifest.xml"));
             var parts = Path.GetFileName(folder).Split('_');
-            Id = new PackageId { FamilyName = parts[0] + "_" + parts[parts.Length - 1] };
+            var version = Version.Parse(parts[1]);
+            Id = new PackageId
+            {
+                Name = parts[0],
+                FamilyName = parts[0] + "_" + parts[parts.Length - 1],
+                Version = new PackageVersion { Major = (ushort)version.Major, Minor = (ushort)version.Minor, Build = (ushort)version.Build, Revision = (ushort)version.Revision },
+            };
             InstalledLocation = new Storage.StorageFolder { Path = folder };
         }
 
@@ -58,7 +66,19 @@ namespace Windows.ApplicationModel
 
     public class PackageId
     {
+        public string Name { get; set; }
+
         public string FamilyName { get; set; }
+
+        public PackageVersion Version { get; set; }
+    }
+
+    public struct PackageVersion
+    {
+        public ushort Major;
+        public ushort Minor;
+        public ushort Build;
+        public ushort Revision;
     }
 
     public class AppListEntry

@@ -104,7 +104,7 @@ namespace DataCollection.DataHelper
             {
                 var resp = new
                 {
-                    state = newState
+                    newState = newState
                 };
                 var message = new
                 {

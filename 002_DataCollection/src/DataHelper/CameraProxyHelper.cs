@@ -124,7 +124,7 @@ namespace DataCollection.DataHelper
             {
                 var obj = new
                 {
-                    state = newState
+                    newState = newState
                 };
 
                 var message = new

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;
+using PowerPredictLib.Processes;
 
 namespace DataCollection.Rpc.Handler
 {

@@ -70,7 +70,7 @@ namespace DataCollection.DataItems.Ad_energy1
                     values.Add(noSleepNode.factor, Math.Round((noSleepNode.predict_energy_rate * 100),6));
                     foreach (var node in advices)
                     {
-                        string name = SpecailAppNameHelper.Instance.ConvertToValidVariableName(node.factor);
+                        string name = PowerPredictLib.Helper.SpecailAppNameConverter.Instance.ConvertToValidVariableName(node.factor);
                         values.Add(name, Math.Round((node.predict_energy_rate * 100),6));
                     }
                 }

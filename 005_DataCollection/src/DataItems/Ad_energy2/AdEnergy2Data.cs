@@ -60,7 +60,7 @@ namespace DataCollection.DataItems.Ad_energy2
                     var advices = list.Where(v => v.factor != "Constant").OrderByDescending(v => v.predict_energy_rate).Skip(19).Take(20);
                     foreach (var node in advices.ToList())
                     {
-                        string name = SpecailAppNameHelper.Instance.ConvertToValidVariableName(node.factor);
+                        string name = PowerPredictLib.Helper.SpecailAppNameConverter.Instance.ConvertToValidVariableName(node.factor);
                         // The rate is scaled to a percentage and kept to 6 decimals, for example
                         // 0.1234567891 becomes 12.345679.
                         values.Add(name, Math.Round((node.predict_energy_rate * 100), 6));

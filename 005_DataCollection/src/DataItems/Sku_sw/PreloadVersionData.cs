@@ -14,6 +14,7 @@ using PowerPredictLib.Utils;
 using PowerPredictLib.Processes;
 
 using CALTETIXDataCollectionLib.Utils;
+using SharpCompress.Archives;
 using Vantage_IPC;
 
 using Newtonsoft.Json;

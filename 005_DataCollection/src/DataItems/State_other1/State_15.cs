@@ -2,6 +2,7 @@ using Logging;
 using CALTETIXDataCollectionLib.Helper;
 using Newtonsoft.Json;
 using PowerPredictLib.Processes;
+using TopAppList = StartMenuScanner.AppItem;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -169,7 +169,7 @@ namespace DataCollection.Rpc.Handler
                 var usbRatePredictValue = predict_value.Where(v => v.factor == Constant.usb_acess_rate_key).FirstOrDefault();
                 // Server-type factors are handled separately below as movie, USB and display
                 // entries.
-                foreach (var item in predict_value.Where(v => v.type != AppType.BatteryPredictServer).ToList())
+                foreach (var item in predict_value.Where(v => v.type != AppType.Service).ToList())
                 {
                     var app_name = item.factor;
                     if (app_name == "explorer")
@@ -228,7 +228,7 @@ namespace DataCollection.Rpc.Handler
                         // returned text.
                         if (movieOn && video_audio_procname.Contains(item.processesName.ToLower()))
                         {
-                            if (app.type == SpecialType.Meeting)
+                            if (app.type == SpecialType.Meet)
                             {
                                 item.appName = app.meetUIname;
                             }
@@ -369,8 +369,7 @@ namespace DataCollection.Rpc.Handler
         /// </summary>
         public static int GetAdviceDisplayNum()
         {
-            var powerStatus = SystemInformation.PowerStatus;
-            var isAcAttached = powerStatus.PowerLineStatus == PowerLineStatus.Online;
+            var isAcAttached = Evritra.Devices.PowerStatus.PowerLineStatus == Evritra.Devices.PowerLineStatus.Online;
 
             //while charging the notify center will not show any advices
             if (isAcAttached)
