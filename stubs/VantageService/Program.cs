@@ -10,6 +10,11 @@
 //   VantageService.exe serve
 // serves the service endpoint that the consent dialog calls (contract UwpDirect, command
 // SetRegistryValue: writes the registry value its payload names) until its standard input ends.
+//   VantageService.exe addin
+// deploys the DataProvider beside the DataCollection add-in's data folder, starts the add-in and prints
+// each report it hands over; each line of standard input (CONTRACT COMMAND [DATA]) is sent to the
+// add-in's endpoint and the reply printed. When the input ends, it stops the add-in and the processes
+// it launched.
 //   VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]
 // calls METHOD of the hardware-scan plug-in (003) through IBaseContract with the payload, and each line
 // of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result.
@@ -53,6 +58,8 @@ namespace VantageService
                     return 0;
                 case "serve":
                     return Serve();
+                case "addin":
+                    return RunAddin();
                 case "hardwarescan" when args.Length > 1:
                     return RunHardwareScan(args[1], args.Length > 2 ? args[2] : string.Empty);
             }
@@ -60,8 +67,53 @@ namespace VantageService
             Console.Error.WriteLine("usage: VantageService.exe installer COMMAND [/TempFolder=DIR] [/InstallFolder=DIR] [/InstParam=TEXT]");
             Console.Error.WriteLine("       VantageService.exe scan");
             Console.Error.WriteLine("       VantageService.exe serve");
+            Console.Error.WriteLine("       VantageService.exe addin");
             Console.Error.WriteLine("       VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]");
             return 2;
+        }
+
+        private static int RunAddin()
+        {
+            // The add-in launches DataProvider.exe from its deploy folder, as installed.
+            var deployFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CALTETIX", "Power", "DataCollection");
+            Directory.CreateDirectory(deployFolder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !Path.GetFileName(f).StartsWith("VantageService")))
+            {
+                File.Copy(file, Path.Combine(deployFolder, Path.GetFileName(file)), true);
+            }
+
+            DataCollection.Addin.Instance.Start(report => Console.WriteLine("Report: " + report));
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var words = line.Trim().Split(new[] { ' ' }, 3);
+                if (words.Length > 1)
+                {
+                    var message = JsonConvert.SerializeObject(new { type = words[0], function = words[1], data = words.Length > 2 ? words[2] : string.Empty });
+                    Console.WriteLine("Reply: " + new RpcClient("1B730CEB-F3EB-4A63-86F5-17FF8841F572").MakeRequest(message, null, null));
+                }
+            }
+
+            DataCollection.Addin.Instance.Stop();
+            foreach (var child in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(IsChild))
+            {
+                Process.GetProcessById(int.Parse(child)).Kill();
+            }
+
+            return 0;
+        }
+
+        private static bool IsChild(string pid)
+        {
+            try
+            {
+                var stat = File.ReadAllText($"/proc/{pid}/stat");
+                return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) == Process.GetCurrentProcess().Id;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private static int RunHardwareScan(string method, string payload)

@@ -163,11 +163,13 @@ namespace Evritra.VantageService.Utilities
             /// </summary>
             public Process LaunchUserProcess(string path, string arguments, string workingDirectory, bool hidden, bool wait)
             {
-                var info = new ProcessStartInfo("mono", $"\"{path}\" {arguments}")
+                // mono itself takes the platform's separators only.
+                var file = path.Replace('\\', Path.DirectorySeparatorChar);
+                var info = new ProcessStartInfo("mono", $"\"{file}\" {arguments}")
                 {
                     UseShellExecute = false,
                     CreateNoWindow = hidden,
-                    WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(path),
+                    WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(file),
                 };
                 var process = Process.Start(info);
                 if (wait)
