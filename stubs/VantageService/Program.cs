@@ -116,6 +116,8 @@ namespace VantageService
             }
         }
 
+        private static int _inputCalls;
+
         private static int RunHardwareScan(string method, string payload)
         {
             Logger.Setup(new FileWriter("VantageService"));
@@ -127,12 +129,21 @@ namespace VantageService
                     var words = line.Trim().Split(new[] { ' ' }, 2);
                     if (words[0].Length > 0)
                     {
+                        Interlocked.Increment(ref _inputCalls);
                         CallHardwareScan(words[0], words.Length > 1 ? words[1] : string.Empty);
+                        Interlocked.Decrement(ref _inputCalls);
                     }
                 }
             }) { IsBackground = true }.Start();
 
-            return CallHardwareScan(method, payload) ? 0 : 2;
+            var succeeded = CallHardwareScan(method, payload);
+            // A call from the input (a cancel) may still be printing its result.
+            while (Volatile.Read(ref _inputCalls) > 0)
+            {
+                Thread.Sleep(50);
+            }
+
+            return succeeded ? 0 : 2;
         }
 
         private static bool CallHardwareScan(string method, string payload)
