@@ -7,7 +7,7 @@ using Windows.Management.Deployment;
 namespace StartMenuScanner.StoreScanner
 {
     /// <summary>
-    /// Collects startup and WinX shortcuts and returns them as a JSON array for the settings tool.
+    /// Items of the start-up and WinX shortcuts; the class's GetAllStartApp is the one in DesktopStartApp.cs.
     /// </summary>
     public partial class DesktopStartApp
     {
