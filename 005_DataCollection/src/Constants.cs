@@ -15,7 +15,7 @@ namespace DataCollection
     /// so they must be compared as text; "15" appears under two names. ESTIMATEDRUNTIME_10MIN_TIMER
     /// is in milliseconds: 10 * 60 * 1000 = 600000.
     /// </summary>
-    class Constants
+    public class Constants
     {
         /// <summary>
         /// The deploy folder_

@@ -1,7 +1,7 @@
 using Evritra.VantageService.Utilities.Contract;
 using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Newtonsoft.Json;
-using SmartChargePlus.Rpc;
+using DataCollection.Rpc;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

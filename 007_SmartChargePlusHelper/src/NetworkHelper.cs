@@ -174,10 +174,8 @@ namespace SmartChargePlus.Helper
         {
             try
             {
-                // TimeSpan.Hours is only the hours component (0–23) of the configured seconds,
-                // times 2 for half-hour slots. Example: 10800 s gives 3 h and 6 slots. 5400 s also
-                // gives 1 h and 2 slots, because minutes are dropped. 90000 s gives 1 h, not 25.
-                int three_hour = TimeSpan.FromSeconds(ObjectManager.GeSmartchargeConfigInstance().c_fill_free_space).Hours * 2;
+                // The configured seconds in half-hour slots. Example: 10800 s gives 6 slots.
+                int three_hour = (int)(TimeSpan.FromSeconds(ObjectManager.GeSmartchargeConfigInstance().c_fill_free_space).TotalHours * 2);
                 foreach (var networkResult in networkResults)
                 {
                     foreach (var dayData in networkResult.dayDatas)
@@ -730,9 +728,9 @@ namespace SmartChargePlus.Helper
                     {
                         // homeIndex is the first slot whose summed move weight reaches the evening
                         // count. If isMove holds but the evening count is above the move
-                        // threshold, no slot may qualify.
+                        // threshold, no slot may qualify and homeIndex stays -1.
                         var night_out = allMoveCountArray.Select((value, index) => new { value, index }).Where(x => x.value >= c_evening_activities_decision_count).FirstOrDefault();
-                        homeIndex = night_out.index;
+                        homeIndex = night_out?.index ?? -1;
                     }
                     // workIndex is the first slot where the summed presence of all main-period
                     // networks, base and outside, reaches the morning count.
@@ -789,7 +787,7 @@ namespace SmartChargePlus.Helper
                     if (isMove)
                     {
                         var day_out = allMoveCountArray.Select((value, index) => new { value, index }).Where(x => x.value >= c_evening_activities_decision_count).FirstOrDefault();
-                        homeIndex = day_out.index;
+                        homeIndex = day_out?.index ?? -1;
                     }
 
                     var day_in = allStaticCountArray.Select((value, index) => new { value, index }).Where(x => x.value >= c_morning_activities_decision_count);

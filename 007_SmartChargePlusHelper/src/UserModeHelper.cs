@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using System.Security.AccessControl;
 using Evritra.VantageService.Utilities;
 using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using Evritra.Vantage.RpcServer;
+using Evritra.Vantage;
 using System.ServiceProcess;
 
 using System.Management;

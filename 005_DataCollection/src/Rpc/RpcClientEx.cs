@@ -50,7 +50,7 @@ namespace DataCollection.Rpc
             });
         }
 
-        public string MakeRequest(string request, ImmediateResponse immediateResponse)
+        public string MakeRequest(string request, ImmediateResponse immediateResponse = null)
         {
             // On an exception the caller gets an empty string rather than null.
             var retValue = string.Empty;

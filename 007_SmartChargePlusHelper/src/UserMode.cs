@@ -1,6 +1,6 @@
-namespace DataCollection.DataItems.State_battery_app
+namespace SmartChargePlus.NetworkAnalyze
 {
-    enum UserMode
+    public enum UserMode
     {
         /// <summary>
         /// As the first member it is the value 0, the enum's default.
