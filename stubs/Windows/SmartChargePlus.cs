@@ -1,12 +1,12 @@
+// Stand-ins for the Windows facilities the SmartChargePlus helpers (007) wrap: the console session
+// (WTSGetActiveConsoleSessionId: the session this process runs in), starting a program in the user's
+// session (through the vendor's process launcher), and Windows' Modern Standby usage record, which
+// does not exist here (no standby session is recorded, so the rate is 0).
 using System.Diagnostics;
 using Evritra.VantageService.Utilities;
 
 namespace SmartChargePlus.Helper
 {
-    /// <summary>
-    /// WTSGetActiveConsoleSessionId stands in for the Windows call: the active console session is
-    /// the session this process runs in. Programs start through the vendor's process launcher.
-    /// </summary>
     public class Win32Helper
     {
         public static uint WTSGetActiveConsoleSessionId()
@@ -20,6 +20,14 @@ namespace SmartChargePlus.Helper
             {
                 return launcher.LaunchUserProcess(path, arguments, null, true, false);
             }
+        }
+    }
+
+    public class SmartStandbyHelper
+    {
+        public static double GetSmartStandbyModsRate(int days)
+        {
+            return 0;
         }
     }
 }
