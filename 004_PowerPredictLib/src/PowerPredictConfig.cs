@@ -116,7 +116,7 @@ namespace PowerPredictLib
         public double l_under_limit = 0.02;
 
         //サーバ受信サイクル時間
-        public int l_cycle_time;
+        public int l_cycle_time = 5;
 
         public int dev_mode = 0;
 

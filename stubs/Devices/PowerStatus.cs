@@ -1,6 +1,8 @@
 // Stand-in for the battery power status of Windows (System.Windows.Forms.SystemInformation.PowerStatus,
 // which Mono does not implement): read from this machine's /sys/class/power_supply (or the folder that
-// POWER_SUPPLY_PATH names), or the state last given to SetState.
+// POWER_SUPPLY_PATH names), or the state last given to SetState; and for the notice of a change of
+// the power line (Microsoft.Win32.SystemEvents.PowerModeChanged, which Mono never raises): the line
+// status is read each second.
 using System;
 using System.IO;
 using System.Linq;
@@ -29,6 +31,43 @@ namespace Evritra.Devices
         /// </summary>
         public static float BatteryLifePercent => _state?.Item2 ??
             Supplies("Battery").Select(s => float.Parse(Read(s, "capacity")) / 100).DefaultIfEmpty(1).First();
+
+        private static EventHandler _powerModeChanged;
+        private static System.Threading.Timer _watch;
+        private static PowerLineStatus _last;
+
+        /// <summary>
+        /// Raised when the line status changes.
+        /// </summary>
+        public static event EventHandler PowerModeChanged
+        {
+            add
+            {
+                _powerModeChanged += value;
+                if (_watch == null)
+                {
+                    _last = PowerLineStatus;
+                    _watch = new System.Threading.Timer(_ => Watch(), null, 1000, 1000);
+                }
+            }
+            remove { _powerModeChanged -= value; }
+        }
+
+        private static void Watch()
+        {
+            try
+            {
+                var status = PowerLineStatus;
+                if (status != _last)
+                {
+                    _last = status;
+                    _powerModeChanged?.Invoke(null, EventArgs.Empty);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
 
         public static void SetState(PowerLineStatus lineStatus, float batteryLifePercent)
         {

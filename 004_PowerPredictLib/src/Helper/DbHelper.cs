@@ -71,9 +71,12 @@ namespace DataCollection.Helper
             }
         }
 
+        /// <summary>
+        /// SQLite opens the file itself, so a path's '\' are turned into this system's separator.
+        /// </summary>
         private static SqliteConnection Open(string path, bool pooled)
         {
-            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = pooled }.ToString());
+            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path.Replace('\\', Path.DirectorySeparatorChar), Pooling = pooled }.ToString());
             connection.Open();
             return connection;
         }

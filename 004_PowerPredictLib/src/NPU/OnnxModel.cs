@@ -28,10 +28,10 @@ namespace PowerPredictLib.NPU
         /// </summary>
         public void LoadOnnxModel()
         {
-            SessionOptions so = new SessionOptions();
-            so.AppendExecutionProvider_OpenVINO("NPU");
             try
             {
+                SessionOptions so = new SessionOptions();
+                so.AppendExecutionProvider_OpenVINO("NPU");
                 inferenceSession = new InferenceSession(Constant.PYTHON_POWERPREDICTION_MODEL_PATH, so);
             }
             catch (Exception ex)

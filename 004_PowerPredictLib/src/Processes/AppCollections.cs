@@ -208,6 +208,11 @@ namespace PowerPredictLib.Processes
                 _ap_change_number++;
                 _ga_ap_change_number++;
                 TopApHelper.Instance.OnTopApChangedNumChanged();
+                // Once the sampling timer has stopped, samples are taken at each change.
+                if (ProcessInformation.Instance.GetAILearnigCompletedDataCount())
+                {
+                    _ = ProcessInformation.Instance.ExecuteByTopApChange();
+                }
             }
             catch (Exception ex)
             {

@@ -42,6 +42,7 @@ namespace PowerPredictLib.Train
 
             long_timer.Elapsed += Long_timer_Elapsed;
             long_timer.Start();
+            powerStatus.PowerModeChanged += (sender, e) => SystemEvents_PowerModeChanged();
         }
 
         static void Long_timer_Elapsed(object sender, ElapsedEventArgs e)

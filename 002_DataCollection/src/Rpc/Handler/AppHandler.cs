@@ -196,7 +196,8 @@ namespace DataCollection.Rpc.Handler
                     uint processId;
                     GetWindowThreadProcessId(handle, out processId);
                     var process = System.Diagnostics.Process.GetProcessById((int)processId);
-                    if (process.MainWindowHandle == IntPtr.Zero)
+                    // Mono keeps no window handles (MainWindowHandle is always zero there).
+                    if (process.MainWindowHandle == IntPtr.Zero && Type.GetType("Mono.Runtime") == null)
                     {
                         return result;
                     }
