@@ -104,5 +104,32 @@ namespace Tests
             Assert.Equal("_7zip_exe", SpecailAppNameConverter.Instance.ConvertToValidVariableName("7zip.exe"));
             Assert.Null(SpecailAppNameConverter.Instance.ConvertToValidVariableName(null));
         }
+
+        [Fact]
+        public void TrainingDropsSamplesBelowTheFifthPercentile()
+        {
+            var datas = Enumerable.Range(1, 20).Select(v => new Dictionary<string, object> { [Constant.energy_consumption_rate_key] = v }).ToList();
+
+            LearnigProcess.FilterRawDatas(datas);
+
+            // The 5th percentile of 1..20 is 1.95: only the sample at 1 goes.
+            Assert.Equal(Enumerable.Range(2, 19), datas.Select(d => (int)d[Constant.energy_consumption_rate_key]));
+        }
+
+        [Fact]
+        public void PredictionWeighsTheLastThreeSamplesHalfThreeTenthsAndOneFifth()
+        {
+            DataBaseHelper.CreateTable();
+            foreach (var cpu in new[] { 30, 20, 10 })
+            {
+                var sample = Constant.colums.ToDictionary(c => "@" + c, c => (object)"0");
+                sample["@" + Constant.first_key] = sample["@" + Constant.second_key] = $"[{{\"app_name\":\"app\",\"cpu_usage_of_diff\":{cpu},\"is_app\":true}}]";
+                sample["@" + Constant.win_estimated_runtime_end_key] = sample["@" + Constant.ap_estimated_runtime_end_key] = "0";
+                DataBaseHelper.InsertDataToPredictDb(sample);
+            }
+
+            // Newest first: 10 * 0.5 + 20 * 0.3 + 30 * 0.2.
+            Assert.Equal(17, AIPredict.GetMergePredictDatas().Single(a => a.app_name == "app").cpu_usage_of_diff, 6);
+        }
     }
 }
