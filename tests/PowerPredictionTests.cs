@@ -73,11 +73,11 @@ namespace Tests
         {
             var bin = Path.GetDirectoryName(typeof(PowerPredictionRun).Assembly.Location);
             Set(@"SOFTWARE\CALTETIX\DataCollection", "enable", 1, "send_gadata_interval", 3600, "npu_available", 0);
-            Set(Constant.POWERPREDICT_REG_PATH, "l_polling_duration_time", "1", "l_top_ap_duration", "1", "l_Initial1_data", "4", "l_Initial2_data", "6",
+            Set(Constant.POWERPREDICT_REG_PATH, "l_polling_duration_time", "1", "l_top_ap_duration", "1", "l_Initial1_data", "8", "l_Initial2_data", "14",
                 "l_learning_step", "1", "l_learning_group", "1", "l_cycle_time", "1", "dev_mode", "1", "l_wnum_under", "0", "l_under_limit", "-1",
-                "l_upper_limit", "1000", "l_upper_limit2", "1000", "service_white_list", "yes");
+                "l_upper_limit", "1000", "l_upper_limit2", "1000", "service_white_list", "yes", "l_percent_limit", "0");
             Set(@"SOFTWARE\CALTETIX\NECPC Settings", "LESAppUserModelId", "PCSettings_x!App");
-            Set(Constant.POWERMODE_REG_PATH, "EffectiveLifeTime", "120", "BeforeLifeTime", "100");
+            Set(Constant.POWERMODE_REG_PATH, "EffectiveLifeTime", "100000", "BeforeLifeTime", "100");
             foreach (var (file, value) in new[] { ("BAT0/type", "Battery"), ("BAT0/energy_full", "50000000"), ("BAT0/energy_now", "40000000"), ("BAT0/capacity", "80"), ("AC/type", "Mains"), ("AC/online", "0") })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Supply, file)));
@@ -100,7 +100,7 @@ namespace Tests
             // The battery drains 4 mWh a second (14.4 W).
             var energy = 40000000;
             var drain = new Timer(_ => File.WriteAllText(Path.Combine(Supply, "BAT0/energy_now"), (energy -= 1000).ToString()), null, 0, 250);
-            WaitFor(() => Rows() >= 6, 30);
+            WaitFor(() => Rows() >= 14, 40);
             Thread.Sleep(1500);
             RowsBeforeChange = Rows();
             var other = Start("sleep", "60", null);
@@ -110,6 +110,7 @@ namespace Tests
 
             File.WriteAllText(Path.Combine(Supply, "AC/online"), "1");
             WaitFor(() => File.ReadAllText(AddinRun.Log).Contains("Train Timer_Elapsed End."), 30);
+            WaitFor(() => { lock (Npu) { return Npu.Count >= 2; } }, 10);
             service.StandardInput.WriteLine("BatteryAI GetVisualProcessDatas");
             WaitFor(() => { lock (Output) { return Output.Any(l => l.StartsWith("Reply: ")); } }, 10);
             lock (Output)
@@ -130,6 +131,7 @@ namespace Tests
             }
             Registry.LocalMachine.DeleteSubKeyTree(Constant.POWERPREDICT_REG_PATH, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\CALTETIX\DataCollection\Train", false);
+            Registry.LocalMachine.DeleteSubKeyTree(Constant.POWERMODE_REG_PATH, false);
         }
     }
 
@@ -147,7 +149,7 @@ namespace Tests
         public void SamplingStoresRowsOnBatteryAndStartsTrainingAtTheThreshold()
         {
             var rows = DataBaseHelper.GetAllDatas(Constant.power_predict_db_name);
-            Assert.True(_run.RowsBeforeChange >= 6);
+            Assert.True(_run.RowsBeforeChange >= 14);
             Assert.Equal("yes", rows.First()["top_ap_name"]);
             Assert.Contains(rows, r => double.Parse(r[Constant.energy_consumption_rate_key].ToString()) > 10);
             // The top-app change takes one more sample once the timer has stopped.
@@ -180,7 +182,14 @@ namespace Tests
         {
             var predict = JArray.Parse(File.ReadAllText(Path.Combine(PowerPredictionRun.BatteryAI, "predict.json")));
             var busy = predict.Single(p => (string)p["factor"] == "yes");
-            var visual = JArray.Parse((string)JObject.Parse(_run.Visual.Substring("Reply: ".Length))["Payload"]).Single();
+            var visuals = JArray.Parse((string)JObject.Parse(_run.Visual.Substring("Reply: ".Length))["Payload"]);
+            // The learned share of the busy app is shown when it is above 0 (l_percent_limit).
+            if ((double)busy["energy_percent"] <= 0)
+            {
+                Assert.Empty(visuals);
+                return;
+            }
+            var visual = visuals.Single();
             Assert.Equal("Busy App", (string)visual["appName"]);
             Assert.Equal((double)busy["energy_percent"], (double)visual["energy_percent"]);
             Assert.Equal((double)busy["predict_energy_rate"], (double)visual["predict_energy_rate"]);

@@ -20,28 +20,38 @@ namespace NpuServer
             Console.In.ReadToEnd();
         }
 
+        /// <summary>
+        /// The next connection is awaited while the last one is answered, so the pipe never goes
+        /// missing between two commands.
+        /// </summary>
         private static void Serve()
         {
             while (true)
             {
-                using (var pipe = new NamedPipeServerStream("npu_pipe", PipeDirection.InOut))
+                var pipe = new NamedPipeServerStream("npu_pipe", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                pipe.WaitForConnection();
+                new Thread(() => Answer(pipe)) { IsBackground = true }.Start();
+            }
+        }
+
+        private static void Answer(NamedPipeServerStream pipe)
+        {
+            using (pipe)
+            {
+                try
                 {
-                    pipe.WaitForConnection();
-                    try
-                    {
-                        var reader = new StreamReader(pipe, Encoding.UTF8);
-                        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-                        var message = JObject.Parse(reader.ReadLine());
-                        var command = (string)message["Command"];
-                        var status = command == "heartbeat" || command == "updateweight" ? "Success" : "Fail";
-                        message["Data"]["Status"] = status;
-                        writer.WriteLine(message.ToString(Newtonsoft.Json.Formatting.None));
-                        Console.WriteLine($"{command}: {status}");
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("Error: " + ex.Message);
-                    }
+                    var reader = new StreamReader(pipe, Encoding.UTF8);
+                    var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                    var message = JObject.Parse(reader.ReadLine());
+                    var command = (string)message["Command"];
+                    var status = command == "heartbeat" || command == "updateweight" ? "Success" : "Fail";
+                    message["Data"]["Status"] = status;
+                    writer.WriteLine(message.ToString(Newtonsoft.Json.Formatting.None));
+                    Console.WriteLine($"{command}: {status}");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Error: " + ex.Message);
                 }
             }
         }
