@@ -74,13 +74,13 @@ namespace Evritra.Devices
             _state = Tuple.Create(lineStatus, batteryLifePercent);
         }
 
-        private static string[] Supplies(string type)
+        public static string[] Supplies(string type)
         {
             var root = Environment.GetEnvironmentVariable("POWER_SUPPLY_PATH") ?? "/sys/class/power_supply";
             return Directory.Exists(root) ? Directory.GetDirectories(root).Where(s => Read(s, "type") == type).ToArray() : new string[0];
         }
 
-        private static string Read(string supply, string name)
+        public static string Read(string supply, string name)
         {
             var file = Path.Combine(supply, name);
             return File.Exists(file) ? File.ReadAllText(file).Trim() : null;

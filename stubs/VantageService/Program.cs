@@ -107,8 +107,7 @@ namespace VantageService
         {
             try
             {
-                var stat = File.ReadAllText($"/proc/{pid}/stat");
-                return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) == Process.GetCurrentProcess().Id;
+                return Evritra.VantageService.Utilities.ProcInfo.ParentPid(int.Parse(pid)) == Process.GetCurrentProcess().Id;
             }
             catch (Exception)
             {

@@ -225,10 +225,9 @@ namespace CALTETIXDataCollectionLib
         /// </summary>
         public static int Battery(string name)
         {
-            var root = Environment.GetEnvironmentVariable("POWER_SUPPLY_PATH") ?? "/sys/class/power_supply";
-            var battery = Directory.Exists(root) ? Directory.GetDirectories(root).FirstOrDefault(d => Read(Path.Combine(d, "type")) == "Battery") : null;
-            var value = battery == null ? string.Empty : Read(Path.Combine(battery, name));
-            return value.Length == 0 ? -1 : (int)long.Parse(value);
+            var battery = Evritra.Devices.PowerStatus.Supplies("Battery").FirstOrDefault();
+            var value = battery == null ? null : Evritra.Devices.PowerStatus.Read(battery, name);
+            return string.IsNullOrEmpty(value) ? -1 : (int)long.Parse(value);
         }
     }
 

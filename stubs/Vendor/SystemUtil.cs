@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 namespace Evritra.VantageService.Utilities
 {
-    internal static class ProcInfo
+    public static class ProcInfo
     {
         public static int ParentPid(int pid) => int.Parse(Stat(pid)[1]);
 
