@@ -181,13 +181,15 @@ namespace Tests
         [Fact]
         public void UntrustedParentAndCallerAreRefused()
         {
-            var helper = Process.Start(new ProcessStartInfo("mono",
-                $"Evritra.VantageService.InstallerHelper.exe /Install /TempFolder={Payload} /InstallFolder={InstallFolder}")
+            // A parent that only names the service.
+            var helper = Process.Start(new ProcessStartInfo("sh",
+                $"-c \"mono Evritra.VantageService.InstallerHelper.exe /Install /TempFolder={Payload} /InstallFolder={InstallFolder}; true\" {Bin}/VantageService.exe")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 WorkingDirectory = Bin,
             });
+            Assert.True(helper.WaitForExit(30000));
             Assert.Contains("parent process is not trusted", helper.StandardOutput.ReadToEnd());
             Assert.Null(InstallPosition);
 

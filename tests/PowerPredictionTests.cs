@@ -44,7 +44,8 @@ namespace Tests
             }
         }
 
-        public static int Rows() => File.Exists(Db) ? DbHelper.Instance.QueryDataCount(Db, "SELECT COUNT(*) FROM PowerPredictDb") : 0;
+        public static int Rows() => File.Exists(Db) && DbHelper.Instance.QueryDataCount(Db, "SELECT COUNT(*) FROM sqlite_master WHERE name = 'PowerPredictDb'") > 0
+            ? DbHelper.Instance.QueryDataCount(Db, "SELECT COUNT(*) FROM PowerPredictDb") : 0;
 
         private static void WaitFor(Func<bool> condition, int seconds)
         {

@@ -6,6 +6,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using Evritra.Vantage.Utilities.CVHelper;
 using Microsoft.Win32;
 
@@ -37,20 +39,32 @@ namespace Evritra.VantageService.Utilities
         }
 
         /// <summary>
-        /// The program a process runs: the .exe that mono was given, else the executable itself.
+        /// The program a process runs: when its executable is mono, the assembly mono runs (mono's first
+        /// argument that is not an option), else the executable itself.
         /// </summary>
         public static string MainAssembly(int pid)
         {
             try
             {
-                var args = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0');
-                var program = args.FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? args[0];
-                return Path.Combine($"/proc/{pid}/cwd", program);
+                var executable = Executable(pid.ToString());
+                var program = executable != Executable("self") ? executable
+                    : File.ReadAllText($"/proc/{pid}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
+                return string.IsNullOrEmpty(program) ? null : Path.Combine($"/proc/{pid}/cwd", program);
             }
             catch (IOException)
             {
                 return null;
             }
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern long readlink(string path, byte[] buffer, long size);
+
+        private static string Executable(string pid)
+        {
+            var buffer = new byte[4096];
+            var length = readlink($"/proc/{pid}/exe", buffer, buffer.Length);
+            return length < 0 ? throw new IOException($"No executable for process {pid}.") : Encoding.UTF8.GetString(buffer, 0, (int)length);
         }
     }
 
