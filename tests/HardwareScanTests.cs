@@ -145,6 +145,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CancelDuringARecoveryPassesNoUnfinishedDevice()
+        {
+            var service = Start("DoRecoverBadSectors", "{'Devices':['1','0']}");
+            Assert.StartsWith("Progress: ", service.StandardOutput.ReadLine());
+            service.StandardInput.WriteLine("CancelScan");
+            service.StandardInput.Close();
+            var lines = service.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            service.WaitForExit();
+            Assert.Contains("CancelScan result 0: {\"CancelStatus\":\"OK\"}", lines);
+            var recovered = JToken.Parse(lines.Single(l => l.StartsWith("DoRecoverBadSectors result")).Split(new[] { ": " }, 2, StringSplitOptions.None)[1])["Devices"];
+            Assert.Equal(new[] { TestResultType.Testing, TestResultType.NotStarted }, recovered.Select(d => (TestResultType)(int)d["Status"]).ToArray());
+        }
+
+        [Fact]
         public void PreviousResultsAndScanLogAfterAScan()
         {
             Assert.False((bool)Result(Service("GetPreviousResults"))["hasPreviousResults"]);

@@ -17,7 +17,8 @@
 // it launched.
 //   VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]
 // calls METHOD of the hardware-scan plug-in (003) through IBaseContract with the payload, and each line
-// of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result.
+// of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result
+// (or METHOD failed: MESSAGE, exit code 2).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -142,10 +143,25 @@ namespace VantageService
                 Thread.Sleep(50);
             }
 
-            return succeeded ? 0 : 2;
+            // Mono's shutdown can wait long on the plug-in's pool threads: exit once done.
+            Environment.Exit(succeeded ? 0 : 2);
+            return 0;
         }
 
         private static bool CallHardwareScan(string method, string payload)
+        {
+            try
+            {
+                return CallHardwareScanMethod(method, payload);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"{method} failed: {ex.GetBaseException().Message}");
+                return false;
+            }
+        }
+
+        private static bool CallHardwareScanMethod(string method, string payload)
         {
             IBaseContract contract = BaseContract.Instance;
             Action<Response> progress = response => Console.WriteLine("Progress: " + response.Payload);

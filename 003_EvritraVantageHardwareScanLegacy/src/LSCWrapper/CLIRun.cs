@@ -77,9 +77,22 @@ namespace Evritra.Vantage.HardwareScanLegacy.LSCWrapper
         public int RunGetDevicesRecoverBadSector(Func<string, bool> lineResponder) =>
             Run("rbs-list", lineResponder, CancellationToken.None, CancellationToken.None);
 
+        /// <summary>
+        /// A recovery that is stopped or cancelled returns the tool's code for a cancelled run, 1, so
+        /// the caller does not pass the devices it left unfinished.
+        /// </summary>
         public int RunDevicesRecoverBadSector(List<string> devices, Func<string, bool> lineResponder,
-            CancellationToken cancellationToken, CancellationToken executionToken) =>
-            Run("rbs-recover " + string.Join(" ", devices), lineResponder, cancellationToken, executionToken);
+            CancellationToken cancellationToken, CancellationToken executionToken)
+        {
+            try
+            {
+                return Run("rbs-recover " + string.Join(" ", devices), lineResponder, cancellationToken, executionToken);
+            }
+            catch (OperationCanceledException)
+            {
+                return 1;
+            }
+        }
 
         /// <summary>
         /// Interrupts the running tool; returns its process id, 0 when none runs.
