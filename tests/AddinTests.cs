@@ -44,6 +44,7 @@ namespace Tests
         {
             Set(@"SOFTWARE\CALTETIX\DataCollection", "enable", 1, "send_gadata_interval", 0);
             Set(@"SOFTWARE\CALTETIX\NPSpeed\ALS", "Capibility", 1, "AlsCheckVal", 0);
+            Set(PowerPredictLib.Constant.POWERPREDICT_REG_PATH, "l_polling_duration_time", "1");
             Set(@"SOFTWARE\WOW6432Node\Evritra\SmartStandby", "IsEnabled", 1, "IsAutonomic", 0, "ActiveTimeStart", "08:00", "ActiveTimeEnd", "23:00", "DayOfWeekOff", 130);
             foreach (var (file, value) in new[] { ("BAT0/type", "Battery"), ("BAT0/energy_full", "50000000"), ("BAT0/cycle_count", "123"), ("BAT0/capacity", "80"), ("AC/type", "Mains"), ("AC/online", "0") })
             {
@@ -52,6 +53,7 @@ namespace Tests
             }
             File.Delete(Log);
             File.Delete(ProviderLog);
+            File.Delete(PowerPredictionRun.Db);
 
             var start = new ProcessStartInfo("mono", "VantageService.exe addin")
             {
@@ -62,7 +64,8 @@ namespace Tests
             };
             start.EnvironmentVariables["POWER_SUPPLY_PATH"] = Supply;
             _service = Process.Start(start);
-            WaitFor(() => File.Exists(Log) && File.ReadAllText(Log).Contains("Data items started"));
+            WaitFor(() => File.Exists(Log) && File.ReadAllText(Log).Contains("Data items started") &&
+                         File.ReadAllText(Log).Split(new[] { "TransformAppInfo end" }, StringSplitOptions.None).Length > 2); // two samples
 
             Set(@"SOFTWARE\CALTETIX\NPSpeed\ALS", "AlsCheckVal", 1);
             var reading = System.Threading.Tasks.Task.Run(() =>
@@ -81,6 +84,7 @@ namespace Tests
             _service.StandardInput.Close();
             _service.WaitForExit(30000);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\CALTETIX\NPSpeed\ALS", false);
+            Registry.LocalMachine.DeleteSubKeyTree(PowerPredictLib.Constant.POWERPREDICT_REG_PATH, false);
         }
     }
 
@@ -116,6 +120,14 @@ namespace Tests
             Assert.Equal("80", (string)_run.Report["ChargePercentData.ChargePercentStart"]);
             Assert.Equal("manual_tuning", (string)_run.Report["SmartStandyModeData.SmartStandyData"]);
             Assert.Equal(Environment.OSVersion.VersionString, (string)_run.Report["OsVersionData.OsVersion"]);
+        }
+
+        [Fact]
+        public void ReportCarriesTheRunningAppsOfTheGaCollection()
+        {
+            Assert.Equal("app_cpu_time", (string)_run.Report["AppsCpuTimeData.GetAppsCpuTime"]["data_type"]);
+            Assert.True((double)_run.Report["OthersCpuTimeData.GetOthersCpuTime"]["other_cpu_time"]["mono_sgen_cpu_time"] > 0);
+            Assert.NotNull(_run.Report["OthersMemoryWorkingData.GetOthersMemoryWorking"]["other_memory_working"]["mono_sgen_memory_working"]);
         }
     }
 }

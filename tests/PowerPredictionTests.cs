@@ -153,6 +153,9 @@ namespace Tests
             Assert.True(_run.RowsBeforeChange >= 14);
             Assert.Equal("yes", rows.First()["top_ap_name"]);
             Assert.Contains(rows, r => double.Parse(r[Constant.energy_consumption_rate_key].ToString()) > 10);
+            // The busy app uses one core: each sample stores about one CPU-second a second.
+            var busy = rows.Select(r => JArray.Parse(r[Constant.first_key].ToString()).Single(a => (string)a["app_name"] == "yes")["cpu_usage_of_diff"]).Skip(1).Select(v => (double)v).ToList();
+            Assert.All(busy, v => Assert.InRange(v, 0.5, 1.5));
             // The top-app change takes one more sample once the timer has stopped.
             Assert.Contains("ExecuteByGa begin", File.ReadAllText(AddinRun.Log));
             Assert.Equal("sleep", rows.Last()["top_ap_name"]);

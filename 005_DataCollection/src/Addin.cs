@@ -9,6 +9,7 @@ using PowerPredictLib.Helper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using static Logging.Logger;
 
 namespace DataCollection
@@ -71,23 +72,28 @@ namespace DataCollection
         }
 
         /// <summary>
-        /// Every public value of every item, named by the item and the value; reading a reported
-        /// value advances it to the current state.
+        /// Every public value of every item and the values its Get methods build (the apps of the
+        /// GA collection, which GaReport starts anew), named by the item and the value; reading a
+        /// reported value advances it to the current state.
         /// </summary>
         private void Report()
         {
+            PowerPredictLib.Processes.ProcessInformation.Instance.GaReport();
             var values = new Dictionary<string, object>();
             foreach (var item in Items)
             {
-                foreach (var property in item.GetType().GetProperties().Where(p => p.GetMethod.IsStatic == false && p.GetIndexParameters().Length == 0))
+                var members = item.GetType().GetProperties().Where(p => p.GetMethod.IsStatic == false && p.GetIndexParameters().Length == 0).Cast<MemberInfo>()
+                    .Concat(item.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                        .Where(m => !m.IsSpecialName && m.ReturnType == typeof(object) && m.GetParameters().Length == 0));
+                foreach (var member in members)
                 {
                     try
                     {
-                        values[item.GetType().Name + "." + property.Name] = property.GetValue(item);
+                        values[item.GetType().Name + "." + member.Name] = member is PropertyInfo property ? property.GetValue(item) : ((MethodInfo)member).Invoke(item, null);
                     }
                     catch (Exception ex)
                     {
-                        Log(LogSeverity.Error, $"Report {property.Name} has exception: {ex.Message}");
+                        Log(LogSeverity.Error, $"Report {member.Name} has exception: {ex.Message}");
                     }
                 }
             }

@@ -21,6 +21,8 @@ namespace PowerPredictLib.Processes
         public string product_name;
         public double memory_working;
         public double memory_working_diff;
+
+        public AllApp Clone() => (AllApp)MemberwiseClone();
     }
 
     /// <summary>

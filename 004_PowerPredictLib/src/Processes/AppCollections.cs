@@ -122,14 +122,19 @@ namespace PowerPredictLib.Processes
         /// </summary>
         public void UpdateApps(List<AllApp> apps)
         {
-            curr = apps ?? curr;
+            curr = Copy(apps) ?? curr;
             baseline = curr;
         }
 
         public void UpdateCurrApps(List<AllApp> apps)
         {
-            curr = apps;
+            curr = Copy(apps);
         }
+
+        /// <summary>
+        /// The AI collection holds the same apps: this one keeps its figures on copies.
+        /// </summary>
+        private static List<AllApp> Copy(List<AllApp> apps) => apps?.Select(v => v.Clone()).ToList();
 
         /// <summary>
         /// Splits the apps, busiest first: windowed apps (ga_app_limit_num), then the others

@@ -107,6 +107,12 @@ namespace PowerPredictLib.Train
         /// </summary>
         public static (double, double) RSquared(double[][] data, double[] parameter)
         {
+            // No validation rows: nothing explained and no error.
+            if (data.Length == 0)
+            {
+                return (0, 0);
+            }
+
             var labels = data.Select(row => row[row.Length - 1]).ToArray();
             var predictions = data.Select(row => parameter[0] + row.Take(row.Length - 1).Select((x, j) => x * parameter[j + 1]).Sum()).ToArray();
             double mean = labels.Average();
