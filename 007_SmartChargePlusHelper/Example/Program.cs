@@ -62,7 +62,8 @@ static class Program
         }
 
         // 3. Network profile from three weeks of made records: home (101) from 19:00 to 03:30,
-        // office (102) on weekdays from 9 to 18, both on mains power.
+        // office (102) on weekdays from 9 to 18, both on mains power. Those of an earlier run go first.
+        NetWorkSqlLite.Db.Table<NetworkData>().Delete(v => v.netId == 101 || v.netId == 102);
         var first = DateTime.Now.Date.AddDays(-21);
         for (var day = first; day < DateTime.Now.Date; day = day.AddDays(1))
         {
