@@ -64,8 +64,8 @@ namespace Tests
             };
             start.EnvironmentVariables["POWER_SUPPLY_PATH"] = Supply;
             _service = Process.Start(start);
-            WaitFor(() => File.Exists(Log) && File.ReadAllText(Log).Contains("Data items started") &&
-                         File.ReadAllText(Log).Split(new[] { "TransformAppInfo end" }, StringSplitOptions.None).Length > 2); // two samples
+            WaitFor(() => File.Exists(Log) && File.ReadAllText(Log) is var log && log.Contains("Data items started") &&
+                         log.Split(new[] { "TransformAppInfo end" }, StringSplitOptions.None).Length > 2); // two samples
 
             Set(@"SOFTWARE\CALTETIX\NPSpeed\ALS", "AlsCheckVal", 1);
             var reading = System.Threading.Tasks.Task.Run(() =>
