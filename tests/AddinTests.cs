@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the DataCollection add-in (005) through the service stand-in once, with the user's
-    /// consent, a battery and the registry seeded, and changes a watched registry value.
+    /// consent, a battery, the registry and a busy white-listed app, and changes a watched registry value.
     /// </summary>
     public class AddinRun : IDisposable
     {
@@ -18,6 +18,7 @@ namespace Tests
         public static readonly string ProviderLog = Path.Combine(Path.GetTempPath(), "CALTETIX", "Logs", "DataProvider.exe.log");
         private static readonly string Supply = Path.Combine(Path.GetTempPath(), "power_supply");
         private readonly Process _service;
+        private readonly Process _busy = Process.Start(new ProcessStartInfo("sh", "-c \"exec yes > /dev/null\"") { UseShellExecute = false });
 
         public JObject Report { get; }
 
@@ -44,7 +45,7 @@ namespace Tests
         {
             Set(@"SOFTWARE\CALTETIX\DataCollection", "enable", 1, "send_gadata_interval", 0);
             Set(@"SOFTWARE\CALTETIX\NPSpeed\ALS", "Capibility", 1, "AlsCheckVal", 0);
-            Set(PowerPredictLib.Constant.POWERPREDICT_REG_PATH, "l_polling_duration_time", "1");
+            Set(PowerPredictLib.Constant.POWERPREDICT_REG_PATH, "l_polling_duration_time", "1", "service_white_list", "yes");
             Set(@"SOFTWARE\WOW6432Node\Evritra\SmartStandby", "IsEnabled", 1, "IsAutonomic", 0, "ActiveTimeStart", "08:00", "ActiveTimeEnd", "23:00", "DayOfWeekOff", 130);
             foreach (var (file, value) in new[] { ("BAT0/type", "Battery"), ("BAT0/energy_full", "50000000"), ("BAT0/cycle_count", "123"), ("BAT0/capacity", "80"), ("AC/type", "Mains"), ("AC/online", "0") })
             {
@@ -65,7 +66,7 @@ namespace Tests
             start.EnvironmentVariables["POWER_SUPPLY_PATH"] = Supply;
             _service = Process.Start(start);
             WaitFor(() => File.Exists(Log) && File.ReadAllText(Log) is var log && log.Contains("Data items started") &&
-                         log.Split(new[] { "TransformAppInfo end" }, StringSplitOptions.None).Length > 2); // two samples
+                         log.Split(new[] { "TransformAppInfo end" }, StringSplitOptions.None).Length > 5); // five samples
 
             Set(@"SOFTWARE\CALTETIX\NPSpeed\ALS", "AlsCheckVal", 1);
             var reading = System.Threading.Tasks.Task.Run(() =>
@@ -83,6 +84,7 @@ namespace Tests
         {
             _service.StandardInput.Close();
             _service.WaitForExit(30000);
+            _busy.Kill();
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\CALTETIX\NPSpeed\ALS", false);
             Registry.LocalMachine.DeleteSubKeyTree(PowerPredictLib.Constant.POWERPREDICT_REG_PATH, false);
         }
@@ -126,6 +128,8 @@ namespace Tests
         public void ReportCarriesTheRunningAppsOfTheGaCollection()
         {
             Assert.Equal("app_cpu_time", (string)_run.Report["AppsCpuTimeData.GetAppsCpuTime"]["data_type"]);
+            // The busy app uses one core: about one CPU-second a second since the first sample.
+            Assert.InRange((double)_run.Report["AppsCpuTimeData.GetAppsCpuTime"]["datas"]["yes_cpu_time"], 0.5, 1.5);
             Assert.True((double)_run.Report["OthersCpuTimeData.GetOthersCpuTime"]["other_cpu_time"]["mono_sgen_cpu_time"] > 0);
             Assert.NotNull(_run.Report["OthersMemoryWorkingData.GetOthersMemoryWorking"]["other_memory_working"]["mono_sgen_memory_working"]);
         }

@@ -35,9 +35,14 @@ namespace PowerPredictLib.Processes
         protected List<AllApp> baseline = new List<AllApp>();
         public List<AllApp> curr = new List<AllApp>();
 
+        /// <summary>
+        /// The seconds since the baseline sample.
+        /// </summary>
+        protected virtual double seconds_since_baseline => DurationManager.Instance.duration_seconds;
+
         public virtual void ExecuteCaculateAndSort()
         {
-            var seconds = Math.Max(DurationManager.Instance.duration_seconds, 1);
+            var seconds = Math.Max(seconds_since_baseline, 1);
             foreach (var app in curr)
             {
                 var before = baseline.FirstOrDefault(v => v.app_name == app.app_name && v.is_app == app.is_app);
@@ -116,6 +121,12 @@ namespace PowerPredictLib.Processes
         private List<AllApp> _apps = new List<AllApp>();
         private List<AllApp> _others = new List<AllApp>();
         private List<AllApp> _others2 = new List<AllApp>();
+        private double _seconds;
+
+        /// <summary>
+        /// The sampling intervals added up since the last report.
+        /// </summary>
+        protected override double seconds_since_baseline => _seconds;
 
         /// <summary>
         /// Starts a report interval from the given apps, or from the current ones with null.
@@ -124,11 +135,13 @@ namespace PowerPredictLib.Processes
         {
             curr = Copy(apps) ?? curr;
             baseline = curr;
+            _seconds = 0;
         }
 
         public void UpdateCurrApps(List<AllApp> apps)
         {
             curr = Copy(apps);
+            _seconds += DurationManager.Instance.duration_seconds;
         }
 
         /// <summary>
