@@ -98,6 +98,26 @@ namespace Tests
         }
 
         [Fact]
+        public void WeightSearchKeysASetByItsNamesAndScoresEveryAction()
+        {
+            var rows = Enumerable.Range(0, 8).Select(i => new Dictionary<string, double>
+            {
+                ["index"] = i, ["a"] = i, ["b"] = i % 3, [Constant.energy_consumption_rate_key] = 1 + 2 * i + i % 3,
+            }).ToList();
+
+            // The same columns give the same key whatever the values, and the key the search gives the set.
+            var header = LearnigProcess.GetCurrentHeader(rows);
+            Assert.Equal(header.Keys, LearnigProcess.GetCurrentHeader(rows.AsEnumerable().Reverse().ToList()).Keys);
+            Assert.Equal(header.Keys, Reinforcement.GetCombinations2(header, header.Keys.Single(), 2).Keys);
+
+            // Dropping from a one-measurement set has no subset to score; the sets after it are still scored.
+            var sets = new Dictionary<string, List<string>> { ["one"] = new List<string> { "a" }, ["two"] = new List<string> { "a", "b" } };
+            var learned = new List<LearningInformation>();
+            Reinforcement.DecrIncParameters(rows, rows, -1, sets, sets, learned, new NextActionInformation { Lambda = 0.01 }, 1);
+            Assert.Equal(new[] { "one", "two" }, learned.Select(l => l.Hash));
+        }
+
+        [Fact]
         public void SpecialAppNamesBecomeValidVariableNames()
         {
             Assert.Equal("Microsoft_Teams", SpecailAppNameConverter.Instance.ConvertToValidVariableName("Microsoft Teams"));

@@ -172,7 +172,7 @@ namespace PowerPredictLib
                     }
                     catch (System.Exception ex)
                     {
-                        Log(LogSeverity.ERROR, "PowerPredictConfig Init has an exception :" + ex.Message);
+                        Log(LogSeverity.Error, "PowerPredictConfig Init has an exception :" + ex.Message);
                     }
                 }
             }
@@ -195,7 +195,7 @@ namespace PowerPredictLib
                     }
                     catch (System.Exception ex)
                     {
-                        Log(LogSeverity.ERROR, "ReloadConfig Init has an exception :" + ex.Message);
+                        Log(LogSeverity.Error, "ReloadConfig Init has an exception :" + ex.Message);
                     }
                 }
             }
@@ -217,7 +217,7 @@ namespace PowerPredictLib
                     }
                     catch (System.Exception ex)
                     {
-                        Log(LogSeverity.ERROR, "PowerPredictConfig SetValue has an exception :" + ex.Message);
+                        Log(LogSeverity.Error, "PowerPredictConfig SetValue has an exception :" + ex.Message);
                     }
                 }
             }

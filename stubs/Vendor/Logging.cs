@@ -16,7 +16,6 @@ namespace Logging
             Warn,
             Warning,
             Error,
-            ERROR,
         }
 
         public static void Log(LogSeverity severity, string message)

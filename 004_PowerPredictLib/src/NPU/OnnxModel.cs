@@ -30,7 +30,7 @@ namespace PowerPredictLib.NPU
         {
             try
             {
-                SessionOptions so = new SessionOptions();
+                using SessionOptions so = new SessionOptions();
                 so.AppendExecutionProvider_OpenVINO("NPU");
                 inferenceSession = new InferenceSession(Constant.PYTHON_POWERPREDICTION_MODEL_PATH, so);
             }
@@ -166,7 +166,8 @@ namespace PowerPredictLib.NPU
                     NamedOnnxValue.CreateFromTensor("input", inputTensor)
                 };
 
-                List<float> resultArr = inferenceSession.Run(inputData).First().AsEnumerable<float>().ToList();
+                using var results = inferenceSession.Run(inputData);
+                List<float> resultArr = results.First().AsEnumerable<float>().ToList();
 
                 if (resultArr.Count > 0)
                 {
@@ -207,7 +208,8 @@ namespace PowerPredictLib.NPU
                     NamedOnnxValue.CreateFromTensor("input", inputTensor)
                 };
 
-                List<float> resultArr = inferenceSession.Run(inputData).First().AsEnumerable<float>().ToList();
+                using var results = inferenceSession.Run(inputData);
+                List<float> resultArr = results.First().AsEnumerable<float>().ToList();
 
                 if (resultArr.Count > 0)
                 {
@@ -239,7 +241,8 @@ namespace PowerPredictLib.NPU
                 NamedOnnxValue.CreateFromTensor("input", inputTensor)
             };
 
-            List<float> resultArr = inferenceSession.Run(inputData).First().AsEnumerable<float>().ToList();
+            using var results = inferenceSession.Run(inputData);
+            List<float> resultArr = results.First().AsEnumerable<float>().ToList();
 
             if (resultArr.Count > 0)
             {
@@ -274,7 +277,8 @@ namespace PowerPredictLib.NPU
 
                 // Returns one value per row from GetAllInputs; the list is empty if any step
                 // fails.
-                outputData = inferenceSession.Run(inputData).First().AsEnumerable<float>().ToList().ToList();
+                using var results = inferenceSession.Run(inputData);
+                outputData = results.First().AsEnumerable<float>().ToList().ToList();
 
             }
             catch (Exception ex)

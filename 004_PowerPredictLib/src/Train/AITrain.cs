@@ -210,8 +210,14 @@ namespace PowerPredictLib.Train
                         // the registry, "end" is therefore cleared while a run is in progress, and
                         // "start" keeps its earlier value when the run finishes.
                         SetTrainState(trigger_by_long_time,DateTime.Now.ToString(),string.Empty, "Running");
-                        SelectTrainDataToTrain(count, actual_data_count, trigger_by_long_time);
-                        SetTrainState(trigger_by_long_time, string.Empty,DateTime.Now.ToString(), "Stop");
+                        try
+                        {
+                            SelectTrainDataToTrain(count, actual_data_count, trigger_by_long_time);
+                        }
+                        finally
+                        {
+                            SetTrainState(trigger_by_long_time, string.Empty,DateTime.Now.ToString(), "Stop");
+                        }
                         Logger.Log(Logger.LogSeverity.Info, $"Train Timer_Elapsed Stop {count >= PowerPredictConfig.Instance.l_Initial2_data}  {actual_data_count >= PowerPredictConfig.Instance.l_Initial2_data}.");
                         
                         // Prediction is refreshed only once either count reaches the second
@@ -538,7 +544,7 @@ namespace PowerPredictLib.Train
                     totalLearning++;
                     Dictionary<string, List<string>> currentHeaders2 = new Dictionary<string, List<string>>();
                     currentHeaders2 = new Dictionary<string, List<string>>(headers);
-                    stopwatch.Start();
+                    stopwatch.Restart();
 
                     var actionHeadersList = Reinforcement.GetAddCombinations(headers, proceededKey, currentHeaders);
                     foreach (var item in actionHeadersList)

@@ -87,9 +87,9 @@ namespace PowerPredictLib.Train
 
         public static bool HasSuffix(string appName)
         {
-            // Matches the suffix anywhere in the name, while RemoveSuffix only acts when it is at
-            // the end.
-            return appName.Contains(Constant.service_suffix);
+            // Matches the suffix at the end of the name, where SplitSuffix puts it and RemoveSuffix
+            // takes it off.
+            return appName.EndsWith(Constant.service_suffix);
         }
 
         public static string RemoveSuffix(string appName)

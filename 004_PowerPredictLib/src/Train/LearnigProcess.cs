@@ -459,7 +459,7 @@ namespace PowerPredictLib.Train
             {
                 if ("index".Equals(item.Key) || Constant.energy_consumption_rate_key.Equals(item.Key)) continue;
                 names.Add(item.Key);
-                key_list += item.ToString();
+                key_list += item.Key;
             }
             string key_result = BasicProcess.MakeHash(key_list);
             result[key_result] = names;

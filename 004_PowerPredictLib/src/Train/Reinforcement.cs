@@ -345,6 +345,12 @@ namespace PowerPredictLib.Train
 				// The candidated and firstProceeded slots follow the same rule, so they move
 				// together unless they were set apart elsewhere.
 				if (currentNode.V > nextActionInformation.firstProceededV) {
+					// The node it beats moves down to the second slot.
+					if (nextActionInformation.firstProceededKey != currentNode.Hash) {
+						nextActionInformation.secondProceededV = nextActionInformation.firstProceededV;
+						nextActionInformation.secondProceededQ = nextActionInformation.firstProceededQ;
+						nextActionInformation.secondProceededKey = nextActionInformation.firstProceededKey;
+					}
 					nextActionInformation.firstProceededV = currentNode.V;
 					nextActionInformation.firstProceededQ = currentNode.Q;
 
@@ -381,6 +387,12 @@ namespace PowerPredictLib.Train
 
 
 				if (currentNode.Q > nextActionInformation.firstProceededQ) {
+					// The node it beats moves down to the second slot.
+					if (nextActionInformation.firstProceededKey != currentNode.Hash) {
+						nextActionInformation.secondProceededQ = nextActionInformation.firstProceededQ;
+						nextActionInformation.secondProceededV = nextActionInformation.firstProceededV;
+						nextActionInformation.secondProceededKey = nextActionInformation.firstProceededKey;
+					}
 					nextActionInformation.firstProceededQ = currentNode.Q;
 					nextActionInformation.firstProceededV = currentNode.V;
 
@@ -415,7 +427,7 @@ namespace PowerPredictLib.Train
 
 			var indexArray = Enumerable.Range(0, i).ToArray();
 
-			while (indexArray[0] <= k - i) {
+			while (i > 0 && indexArray[0] <= k - i) {
 				arrays.Add(indexArray.Select(index => currentHeaders[index]).ToList());
 
 				int j;
