@@ -72,11 +72,21 @@ namespace PowerPredictLib.Processes
 
         private int _capacity = -1;
         private int _last_capacity = -1;
+        private DateTime _sampled = DateTime.Now;
+        private double _seconds;
+
+        /// <summary>
+        /// The seconds between the last two samples, taken when their apps' CPU times were read.
+        /// </summary>
+        protected override double seconds_since_baseline => _seconds;
 
         public void UpdateApps(List<AllApp> apps)
         {
             baseline = curr;
             curr = apps;
+            var now = DateTime.Now;
+            _seconds = (now - _sampled).TotalSeconds;
+            _sampled = now;
         }
 
         public override void ExecuteCaculateAndSort()
@@ -106,7 +116,7 @@ namespace PowerPredictLib.Processes
             {
                 return 0;
             }
-            var hours = Math.Max(DurationManager.Instance.duration_seconds, 1) / 3600;
+            var hours = Math.Max(seconds_since_baseline, 1) / 3600;
             return Math.Round((_last_capacity - _capacity) / 1000.0 / hours, PowerPredictConfig.Instance.digits);
         }
     }

@@ -288,6 +288,10 @@ namespace PowerPredictLib.Processes
                 catch (System.UnauthorizedAccessException)
                 {
                 }
+                catch (System.InvalidOperationException)
+                {
+                    // The process exited while the list was read.
+                }
             }
 
             return _allApps;
