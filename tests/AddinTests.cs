@@ -132,6 +132,8 @@ namespace Tests
             Assert.InRange((double)_run.Report["AppsCpuTimeData.GetAppsCpuTime"]["datas"]["yes_cpu_time"], 0.5, 1.5);
             Assert.True((double)_run.Report["OthersCpuTimeData.GetOthersCpuTime"]["other_cpu_time"]["mono_sgen_cpu_time"] > 0);
             Assert.NotNull(_run.Report["OthersMemoryWorkingData.GetOthersMemoryWorking"]["other_memory_working"]["mono_sgen_memory_working"]);
+            // An app with no product name is shown by its name.
+            Assert.DoesNotContain(((JObject)_run.Report["OthersData.GetOthersName"]["other_name"]).Properties(), p => (string)p.Value == "");
         }
     }
 }

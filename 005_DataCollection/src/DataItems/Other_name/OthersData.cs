@@ -51,9 +51,8 @@ namespace DataCollection.DataItems.Other_name
 
         public object GetOthersName()
         {
-            // Dictionary.Add throws on a duplicate key. Two items with the same app_name, or two
-            // with a null one, end the loop there, though entries added so far are kept. An app
-            // named "session_id" would make the final Add throw and drop the session id.
+            // A later item with the same app_name (or a null one) replaces the earlier one, and
+            // the session id replaces an app named "session_id".
             Dictionary<string, object> pairs = new Dictionary<string, object>();
             try
             {
@@ -65,18 +64,17 @@ namespace DataCollection.DataItems.Other_name
                     {
                         if (string.IsNullOrEmpty(item.product_name))
                         {
-                            // On this branch product_name is null or empty, so a null product_name
-                            // falls back to app_name. An empty one is kept as empty, because ??
-                            // does not replace "".
-                            pairs.Add(item.app_name ?? "", item.product_name ?? item.app_name);
+                            // On this branch product_name is null or empty, so it falls back to
+                            // app_name.
+                            pairs[item.app_name ?? ""] = item.app_name;
                         }
                         else
                         {
-                            pairs.Add(item.app_name ?? "", item.product_name);
+                            pairs[item.app_name ?? ""] = item.product_name;
                         }
                     }
                 }
-                pairs.Add("session_id", SessionIdHelper.sessionId);
+                pairs["session_id"] = SessionIdHelper.sessionId;
             }
             catch (Exception ex)
             {

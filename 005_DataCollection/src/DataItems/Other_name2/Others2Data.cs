@@ -50,8 +50,8 @@ namespace DataCollection.DataItems.Other_name2
 
         public object GetOthersName2()
         {
-            // Add throws on a duplicate key, so a repeated or null app_name stops the loop at that
-            // item. The pairs gathered before it are still returned, but without session_id.
+            // A later item with the same app_name (or a null one) replaces the earlier one, and
+            // the session id replaces an app named "session_id".
             Dictionary<string, object> pairs = new Dictionary<string, object>();
             try
             {
@@ -63,17 +63,16 @@ namespace DataCollection.DataItems.Other_name2
                     {
                         if (string.IsNullOrEmpty(item.product_name))
                         {
-                            // A null product_name falls back to app_name. An empty string is
-                            // passed through unchanged.
-                            pairs.Add(item.app_name ?? "", item.product_name ?? item.app_name);
+                            // A null or empty product_name falls back to app_name.
+                            pairs[item.app_name ?? ""] = item.app_name;
                         }
                         else
                         {
-                            pairs.Add(item.app_name ?? "", item.product_name);
+                            pairs[item.app_name ?? ""] = item.product_name;
                         }
                     }
                 }
-                pairs.Add("session_id", SessionIdHelper.sessionId);
+                pairs["session_id"] = SessionIdHelper.sessionId;
             }
             catch (Exception ex)
             {

@@ -219,10 +219,10 @@ namespace DataCollection.DataItems.Sku_sw
                     }
                 }
 
-                // Example: "2509" becomes "CY" + "25" + "Q" + "0" = CY25Q0. If nothing matched,
-                // Substring throws on the empty string, the exception is logged, and empty is
-                // returned.
-                preloadVersion = "CY" + maxPreloadVersion.Substring(0, 2) + "Q" + maxPreloadVersion.Substring(2, 1);
+                // Example: "2509" (September 2025) becomes "CY" + "25" + "Q" + "3" = CY25Q3. If
+                // nothing matched, Substring throws on the empty string, the exception is logged,
+                // and empty is returned.
+                preloadVersion = "CY" + maxPreloadVersion.Substring(0, 2) + "Q" + (int.Parse(maxPreloadVersion.Substring(2, 2)) + 2) / 3;
             }
             catch (Exception ex)
             {

@@ -142,7 +142,7 @@ namespace DataCollection.DataItems.State_battery_app
                 base.WatchData();
 
                 //eco monitor
-                string type_query = "SELECT * FROM RegistryValueChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='SOFTWARE\\\\CALTETIX\\\\NPSpeed\\\\PowerSavingMode\\\\' AND ValueName='WorkModelType'";
+                string type_query = "SELECT * FROM RegistryValueChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='SOFTWARE\\\\CALTETIX\\\\NPSpeed\\\\PowerSavingMode' AND ValueName='WorkModelType'";
                 _ecomode_watcher = new ManagementEventWatcher(new WqlEventQuery(type_query));
                 _ecomode_watcher.EventArrived += new EventArrivedEventHandler(RegChangedHandleEvent);
                 _ecomode_watcher.Start();
@@ -175,12 +175,14 @@ namespace DataCollection.DataItems.State_battery_app
                 {
                     _ecomode_watcher.EventArrived -= new EventArrivedEventHandler(RegChangedHandleEvent);
                     _ecomode_watcher.Stop();
+                    _ecomode_watcher.Dispose();
                     _ecomode_watcher = null;
                 }
                 if (_powerplan_watcher != null)
                 {
                     _powerplan_watcher.EventArrived -= new EventArrivedEventHandler(PowerPlanChanged);
                     _powerplan_watcher.Stop();
+                    _powerplan_watcher.Dispose();
                     _powerplan_watcher = null;
                 }
             }

@@ -244,14 +244,14 @@ namespace DataCollection.Rpc.Handler
                         item.remainTime = (int)(effectiveLifeTime * item.energy_percent);
                     }
                 }
-                if(usbMemoryPredictValue!=null && usbRatePredictValue !=null && UsbMemoryFlagData.Instance.UsbMemoryFlag == "on")
+                // Left out when no desktop entry exists for this name.
+                if(usbMemoryPredictValue!=null && usbRatePredictValue !=null && UsbMemoryFlagData.Instance.UsbMemoryFlag == "on"
+                    && user_desktop_app.Where(v => String.Equals(v.ProcessName, Constant.caltetix_usb_name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault() is StartMenuScanner.DesktopAppItem usbItem)
                 {
-                    // Throws into the catch if no desktop entry exists for this name.
-                    var appItem = user_desktop_app.Where(v => String.Equals(v.ProcessName, Constant.caltetix_usb_name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     var sum_usb_rate = usbRatePredictValue.predict_energy_rate + usbMemoryPredictValue.predict_energy_rate;
                     var without_special = usbRatePredictValue.predict_all - sum_usb_rate;
                     var uiResult = new UIResult();
-                    uiResult.appName = appItem.DisplayName;
+                    uiResult.appName = usbItem.DisplayName;
                     uiResult.appType = (int)2;
                     uiResult.processesName = Constant.caltetix_usb_name;
                     uiResult.predict_energy_rate = sum_usb_rate;
@@ -260,25 +260,25 @@ namespace DataCollection.Rpc.Handler
                     // filter then handles.
                     uiResult.energy_percent = Math.Round(sum_usb_rate / without_special, PowerPredictConfig.Instance.digits);
                     uiResult.remainTime = (int)(effectiveLifeTime * uiResult.energy_percent);
-                    uiResult.path = appItem.TargetPath;
+                    uiResult.path = usbItem.TargetPath;
                     uiResult.autoStart = false;
-                    uiResult.icon = GetImageToBase64String(PowerPredictHelper.Instance.batteryAIDir + "\\Images\\" + appItem.MetroIconPath);
+                    uiResult.icon = GetImageToBase64String(PowerPredictHelper.Instance.batteryAIDir + "\\Images\\" + usbItem.MetroIconPath);
                     visualProcessDatas.Add(uiResult);
                 }
-                if (secondDisplayPredictValue != null && SecondDisplayData.Instance.RealTimeValue() =="on")
+                if (secondDisplayPredictValue != null && SecondDisplayData.Instance.RealTimeValue() =="on"
+                    && user_desktop_app.Where(v => String.Equals(v.ProcessName, Constant.caltetix_display_name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault() is StartMenuScanner.DesktopAppItem displayItem)
                 {
-                    var appItem = user_desktop_app.Where(v => String.Equals(v.ProcessName, Constant.caltetix_display_name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     var uiResult = new UIResult();
-                    uiResult.appName = appItem.DisplayName;
+                    uiResult.appName = displayItem.DisplayName;
                     uiResult.remainTime = (int)(effectiveLifeTime * secondDisplayPredictValue.energy_percent);
                     uiResult.appType = (int)3;
                     uiResult.processesName = Constant.caltetix_display_name;
                     uiResult.predict_energy_rate = secondDisplayPredictValue.predict_energy_rate;
                     uiResult.predict_all = secondDisplayPredictValue.predict_all;
                     uiResult.energy_percent = secondDisplayPredictValue.energy_percent;
-                    uiResult.path = appItem.TargetPath;
+                    uiResult.path = displayItem.TargetPath;
                     uiResult.autoStart = false;
-                    uiResult.icon = GetImageToBase64String(PowerPredictHelper.Instance.batteryAIDir + "\\Images\\" + appItem.MetroIconPath);
+                    uiResult.icon = GetImageToBase64String(PowerPredictHelper.Instance.batteryAIDir + "\\Images\\" + displayItem.MetroIconPath);
                     visualProcessDatas.Add(uiResult);
                 }
                 // Keeps entries at or above the percent limit with positive minutes that are not
@@ -291,6 +291,8 @@ namespace DataCollection.Rpc.Handler
             catch (Exception ex)
             {
                 Logger.Log(Logger.LogSeverity.Error, "GetVisualProcessDatas has exception: " + ex.Message);
+                // The entries gathered so far are not filtered: none is returned.
+                visualProcessDatas.Clear();
             }
             return visualProcessDatas;
         }
