@@ -18,7 +18,8 @@ namespace Evritra.VantageService.InstallerHelper.CaltetixInstall
             Logger.Info("BatteryAIInstaller Uniinstall begin.");
             try
             {
-                // If the family name can't be read, the path ends in a bare "\Packages\" segment.
+                // If the family name can't be read, the package segment is empty
+                // ("\Packages\\LocalState\..."), which is no package's folder.
                 var batteryAIDir = UserFolderHelper.GetAppDataPath() + EnvironmentPath.NECPCSettingsBatteryAIDir;
                 // Maps the Roaming app data path to the Local one where package data lives.
                 batteryAIDir = batteryAIDir.Replace("Roaming", "Local");
