@@ -159,6 +159,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ARecoveryThatThrowsPassesNoUnfinishedDevice()
+        {
+            IBaseContract contract = BaseContract.Instance;
+            var recovered = JObject.Parse(contract.DoRecoverBadSectors("{\"Devices\":[\"0\"]}", response => throw new IOException("The service is gone")).Result)["Devices"].Single();
+            Assert.Equal(new object[] { TestResultType.Testing, 0 }, new object[] { (TestResultType)(int)recovered["Status"], (int)recovered["PercentageComplete"] });
+        }
+
+        [Fact]
         public void PreviousResultsAndScanLogAfterAScan()
         {
             Assert.False((bool)Result(Service("GetPreviousResults"))["hasPreviousResults"]);

@@ -1114,8 +1114,8 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
 
                     var tupleResult = StartRecoverBadSector(recoverBadSectorsRequest, responseFunctionWrapper);
 
-                    // Item2 is the CLI return code. On anything but 1, devices still in Testing
-                    // are reported as Pass at 100%.
+                    // Item2 is the CLI return code, 1 after an exception. On anything but 1, devices
+                    // still in Testing are reported as Pass at 100%.
                     if (tupleResult.Item2 != 1)
                     {
                         foreach (var deviceResponse in tupleResult.Item1.Devices)
@@ -1256,9 +1256,9 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
 
             LogUtil.Logger.Log(VantageService.Utilities.LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Incomplete Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
 
-            // After an exception, return code 0 is returned, so DoRecoverBadSectors still turns
-            // devices in Testing into Pass.
-            return (doRecoverBadSectorsResponse, 0);
+            // After an exception, the cancelled code 1 is returned, so DoRecoverBadSectors does not
+            // turn unfinished devices in Testing into Pass.
+            return (doRecoverBadSectorsResponse, 1);
         }
 
         private TestResultType GetRecoverBadSectorsStatus(BadSectorsSuite badSectorsTool)
