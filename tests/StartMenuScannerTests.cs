@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using StartMenuScanner.StoreScanner;
 using Xunit;
 
 namespace Tests
@@ -127,6 +129,15 @@ namespace Tests
             Directory.Delete(BatteryAI, true);
             scanner.GetDesktopStartApp();
             Assert.False(timer.Enabled);
+        }
+
+        [Fact]
+        public void StartupShortcutIsNamedAfterItsFile()
+        {
+            WriteLnk(Path.Combine(Apps, "Editor.lnk"), @"C:\Apps\editor.exe");
+            var args = new object[] { new List<DesktopStartApp.DesktopStartAppItem>(), Apps };
+            typeof(DesktopStartApp).GetMethod("GetDesktopStartUpApp", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+            Assert.Equal("Editor", ((List<DesktopStartApp.DesktopStartAppItem>)args[0]).Single().Name);
         }
     }
 }

@@ -43,11 +43,10 @@ namespace StartMenuScanner.StoreScanner
                 if (shortcutInfo == null || string.IsNullOrEmpty(shortcutInfo.TargetPath))
                     continue;
 
-                // Name holds the shortcut arguments, not a display name; SignFlag is never set and
-                // serializes as null.
+                // Name is the shortcut's file name; SignFlag is never set and serializes as null.
                 desktopStartExesInfo.Add(new DesktopStartAppItem()
                     {
-                        Name = shortcutInfo.Arguments ?? string.Empty,
+                        Name = Path.GetFileNameWithoutExtension(file),
                         ExePath = shortcutInfo.TargetPath ?? string.Empty,
                         FirstSeenTime = ((DateTimeOffset)File.GetCreationTime(file)).ToUnixTimeSeconds().ToString()
                     }
