@@ -132,6 +132,13 @@ namespace Tests
         }
 
         [Fact]
+        public void RunEntryNeverToggledIsListed()
+        {
+            SetValues(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", "Notes", @"C:\Apps\notes.exe");
+            Assert.Equal(@"C:\Apps\notes.exe", (string)JArray.Parse(DesktopStartApp.GetAllStartApp()).Single()["ExePath"]);
+        }
+
+        [Fact]
         public void StartupShortcutIsNamedAfterItsFile()
         {
             WriteLnk(Path.Combine(Apps, "Editor.lnk"), @"C:\Apps\editor.exe");

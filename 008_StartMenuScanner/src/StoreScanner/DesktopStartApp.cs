@@ -178,8 +178,11 @@ namespace StartMenuScanner.StoreScanner
                 {
                     using (RegistryKey autoStartKey = baseKey.OpenSubKey(path))
                     {
-                        if (autoStartKey == null) return isAutoStartUp;
+                        // An entry the user never toggled has no value (nor, maybe, the key)
+                        // and is enabled.
+                        if (autoStartKey == null) return true;
                         var stateValue = autoStartKey.GetValue(subKey, null);
+                        isAutoStartUp = stateValue == null;
                         if (stateValue != null)
                         {                          
                             byte[] stateBytes = stateValue as byte[];
@@ -187,8 +190,7 @@ namespace StartMenuScanner.StoreScanner
                             {                               
                                 // Only the first byte of the binary value is checked: 0x02 or 0x06
                                 // counts as enabled, and any other first byte counts as disabled.
-                                // A missing key or value, a non-binary value, an empty array or
-                                // any exception also yields false.
+                                // A non-binary value, an empty array or any exception yields false.
                                 if (stateBytes[0] == 0x02 || stateBytes[0] == 0x06) 
                                 {
                                     isAutoStartUp = true;                                   
