@@ -33,8 +33,7 @@ namespace StartMenuScanner.StoreScanner
                 }
 
                 var extention = Path.GetExtension(file);
-                // The extension test is case-sensitive, so ".LNK" or ".URL" files are skipped.
-                if (extention != ".url" && extention != ".lnk")
+                if (!extention.Equals(".url", StringComparison.OrdinalIgnoreCase) && !extention.Equals(".lnk", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
