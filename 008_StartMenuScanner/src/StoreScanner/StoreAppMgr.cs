@@ -169,10 +169,11 @@ namespace StartMenuScanner.StoreScanner
             bool b = false;
             Bitmap bitmap = null;
             Graphics graphics = null;
+            Icon icon = null;
             try
             {
                 // Three lookups are tried in turn, each only when the one before returned null.
-                Icon icon = SystemIcon.GetIcon1(fileName, iconIndex);
+                icon = SystemIcon.GetIcon1(fileName, iconIndex);
                 if (icon == null)
                 {
                     icon = Icon.ExtractAssociatedIcon(fileName);
@@ -203,6 +204,8 @@ namespace StartMenuScanner.StoreScanner
                     bitmap.Dispose();
                 if (graphics != null)
                     graphics.Dispose();
+                if (icon != null)
+                    icon.Dispose();
             }
 
             return b;
