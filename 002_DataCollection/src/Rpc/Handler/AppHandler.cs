@@ -168,6 +168,11 @@ namespace DataCollection.Rpc.Handler
             {
                 //find uwp process window
                 IntPtr handle_window = FindWindowEx(mainHandle, IntPtr.Zero, "Windows.UI.Core.CoreWindow", null);
+                // Without a core window (an app starting or suspended) there is no app to name.
+                if (handle_window == IntPtr.Zero)
+                {
+                    return result;
+                }
                 uint uwp_id;
                 //get uwp window ID
                 GetWindowThreadProcessId(handle_window, out uwp_id);

@@ -31,10 +31,16 @@ public class AudioFlagHelper
 
                     if (session.State == AudioSessionState.AudioSessionStateActive)
                     {
-                        // Throws if the session's process has exited, which drops the rest of that
-                        // device's sessions.
-                        var process = System.Diagnostics.Process.GetProcessById((int)session.GetProcessID);
-                        processList.Add(process.ProcessName.ToLower());
+                        try
+                        {
+                            using var process = System.Diagnostics.Process.GetProcessById((int)session.GetProcessID);
+                            processList.Add(process.ProcessName.ToLower());
+                        }
+                        catch (System.Exception exc)
+                        {
+                            // The session's process has exited: the device's other sessions are still read.
+                            Logging.Logger.Log(Logging.Logger.LogSeverity.Info, "IsProcessInAudio DataProvider has exception: " + exc.Message);
+                        }
                     }
                 }
             }
@@ -43,6 +49,7 @@ public class AudioFlagHelper
                 Logging.Logger.Log(Logging.Logger.LogSeverity.Error,
                     "IsProcessInAudio DataProvider has exception: " + exc.Message);
             }
+            deviceItem.Dispose();
         }
 
         // The same process can hold sessions on several devices, hence the de-duplication.
