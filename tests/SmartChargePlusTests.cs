@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Evritra.Vantage;
 using Evritra.VantageService.Utilities.Contract;
@@ -78,6 +80,18 @@ namespace Tests
             Assert.Null(ClientHelper.SendRequestAsync("{}").Result);
             Assert.True(ClientHelper.AllClientsExited());
             StopClient(process, server);
+        }
+
+        [Fact]
+        public void CalenderServiceStartsFromTheLibraryFolderWhenNoClientRuns()
+        {
+            // The DataProvider stands in for the service; its log, named by the program, holds its pid.
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(ClientHelper).Assembly.Location), "CalenderService.exe");
+            File.Copy(Path.Combine(Path.GetDirectoryName(exe), "DataProvider.exe"), exe, true);
+            var log = Path.Combine(Path.GetTempPath(), "CALTETIX", "Logs", "CalenderService.exe.log");
+            ClientHelper.LaunchCalenderService((int)Win32Helper.WTSGetActiveConsoleSessionId());
+            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
+            Process.GetProcessById(int.Parse(Regex.Match(File.ReadAllText(log), @"\[(\d+)\]").Groups[1].Value)).Kill();
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using DataCollection.Rpc;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -95,7 +96,7 @@ namespace SmartChargePlus.Helper
         {
             if (!ConnectedClients.Any(o => o.process.SessionId == sessionId))
             {
-                Win32Helper.LaunchUserProcess(@"D:\Projects\dev_244q_library\dev\4.4.0\trunk\Addins\TorvoFenAddin\src\CalenderServiceUpdate\bin\x64\Debug\\CalenderService.exe", string.Empty);
+                Win32Helper.LaunchUserProcess(Path.Combine(Path.GetDirectoryName(typeof(ClientHelper).Assembly.Location), "CalenderService.exe"), string.Empty);
             }
         }
 
