@@ -225,6 +225,10 @@ namespace Tests
             {
                 Assert.True(NetworkHelper.FindWorkAndMoveDataMaxNew(results));
                 Assert.Equal((7.0, -1.0), (results[0].workTime, results[0].homeTime));
+                // The same in the night scene: the base is a night network, the outside a day one.
+                results.ForEach(v => (v.reverse, v.dayType) = (true, !v.dayType));
+                Assert.True(NetworkHelper.FindWorkAndMoveDataMaxNew(results));
+                Assert.Equal((7.0, -1.0), (results[0].workTime, results[0].homeTime));
             }
             finally
             {
