@@ -111,16 +111,19 @@ namespace SmartChargePlus.Helper
 
             try
             {
-                // Reads ConnectedClients without Locker, so an Add, Remove or exit handler on
-                // another thread can change the list during this scan. Only the first client in
-                // the active console session is used; others in that session are never contacted.
-                if (ConnectedClients.Where(o => o.process.SessionId == (int)sessionId).Count() > 0)
+                // The client is picked under Locker, and the request made outside it. Only the
+                // first client in the active console session is used; others in that session are
+                // never contacted.
+                lock (Locker)
                 {
-                    client = ConnectedClients.First(o => o.process.SessionId == (int)sessionId);
-                    if (client != null)
+                    if (ConnectedClients.Where(o => o.process.SessionId == (int)sessionId).Count() > 0)
                     {
-                        response = client.rpcClientEx.MakeRequest(request);
+                        client = ConnectedClients.First(o => o.process.SessionId == (int)sessionId);
                     }
+                }
+                if (client != null)
+                {
+                    response = client.rpcClientEx.MakeRequest(request);
                 }
             }
             catch (Exception ex)
@@ -130,7 +133,10 @@ namespace SmartChargePlus.Helper
                     // Any failure in MakeRequest drops the client from tracking, so later requests
                     // skip it until AddConnectedClient is called again for that pid. On failure
                     // the empty string from above is returned.
-                    ConnectedClients.Remove(client);
+                    lock (Locker)
+                    {
+                        ConnectedClients.Remove(client);
+                    }
                 }
                 LogUtil.Logger.Info($"SendRequest Has An Exception: {ex.Message}， Remove Client {client?.process.Id}");
             }
