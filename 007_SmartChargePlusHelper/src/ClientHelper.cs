@@ -153,20 +153,24 @@ namespace SmartChargePlus.Helper
 
             try
             {
-                if (ConnectedClients.Where(o => o.process.SessionId == (int)sessionId).Count() > 0)
+                // As in SendRequest, the client is picked under Locker and awaited outside it.
+                lock (Locker)
                 {
-                    client = ConnectedClients.First(o => o.process.SessionId == (int)sessionId);
-                    if (client != null)
+                    if (ConnectedClients.Where(o => o.process.SessionId == (int)sessionId).Count() > 0)
                     {
-                        var responseStr = await client.rpcClientEx.MakeRequestAsync(request);
-                        response = JsonConvert.DeserializeObject<Response>(responseStr);
-                        // An error code of 1722 in the response is turned into an exception so the
-                        // catch below drops the client, just as a transport failure does. The
-                        // response already parsed is still returned to the caller.
-                        if (response != null && response.ErrorCode == 1722)
-                        {
-                            throw new Exception("RPC 服务器 不可用");
-                        }
+                        client = ConnectedClients.First(o => o.process.SessionId == (int)sessionId);
+                    }
+                }
+                if (client != null)
+                {
+                    var responseStr = await client.rpcClientEx.MakeRequestAsync(request);
+                    response = JsonConvert.DeserializeObject<Response>(responseStr);
+                    // An error code of 1722 in the response is turned into an exception so the
+                    // catch below drops the client, just as a transport failure does. The
+                    // response already parsed is still returned to the caller.
+                    if (response != null && response.ErrorCode == 1722)
+                    {
+                        throw new Exception("RPC 服务器 不可用");
                     }
                 }
             }
@@ -174,7 +178,10 @@ namespace SmartChargePlus.Helper
             {
                 if (client != null)
                 {
-                    ConnectedClients.Remove(client);
+                    lock (Locker)
+                    {
+                        ConnectedClients.Remove(client);
+                    }
                 }
                 LogUtil.Logger.Info($"SendRequest Has An Exception: {ex.Message}， Remove Client {client?.process.Id}");
             }
