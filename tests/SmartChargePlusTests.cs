@@ -209,6 +209,10 @@ namespace Tests
             Assert.Equal(new[] { 16, 19 }, NetworkHelper.FindMoveCountPoint(
                 Enumerable.Range(0, 24).Select(i => i >= 14 && i <= 16 ? 1.0 : 0).ToArray(),
                 Enumerable.Range(0, 24).Select(i => i >= 19 ? 1.0 : 0).ToArray()).SelectMany(v => new[] { v.startIndex, v.endIndex }));
+            // A later base run with no outside slot after it is no move.
+            Assert.Equal(new[] { 2, 4 }, NetworkHelper.FindMoveCountPoint(
+                Enumerable.Range(0, 24).Select(i => i == 2 || i == 6 ? 1.0 : 0).ToArray(),
+                Enumerable.Range(0, 24).Select(i => i == 4 ? 1.0 : 0).ToArray()).SelectMany(v => new[] { v.startIndex, v.endIndex }));
 
             // A move whose weight is below the evening count leaves the home time unfound and
             // still finds the work time.

@@ -596,8 +596,6 @@ namespace SmartChargePlus.Helper
                             {
                                 break;
                             }
-                            // out_start is never reset, so a later gap with no outside slot can
-                            // reuse an earlier out_start if base_start is set again.
                             if (outArray[j] == 1)
                             {
                                 out_start = j;
@@ -609,8 +607,10 @@ namespace SmartChargePlus.Helper
                             indexs.Add(new MoveIndex { startIndex = base_start, endIndex = out_start });
                         }
 
-                        // Clearing base_start means each base run yields at most one pair.
+                        // Clearing base_start means each base run yields at most one pair; clearing
+                        // out_start keeps a later gap with no outside slot from reusing it.
                         base_start = -1;
+                        out_start = -1;
                     }
                 }
             }
