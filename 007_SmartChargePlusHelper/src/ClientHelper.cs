@@ -89,14 +89,16 @@ namespace SmartChargePlus.Helper
 
         /// <summary>
         /// Only checks whether some tracked client runs in the given session; the launch itself
-        /// does not take sessionId, so the target session is decided by Win32Helper. Reads the list
-        /// without taking Locker.
+        /// does not take sessionId, so the target session is decided by Win32Helper.
         /// </summary>
         public static void LaunchCalenderService(int sessionId)
         {
-            if (!ConnectedClients.Any(o => o.process.SessionId == sessionId))
+            lock (Locker)
             {
-                Win32Helper.LaunchUserProcess(Path.Combine(Path.GetDirectoryName(typeof(ClientHelper).Assembly.Location), "CalenderService.exe"), string.Empty);
+                if (!ConnectedClients.Any(o => o.process.SessionId == sessionId))
+                {
+                    Win32Helper.LaunchUserProcess(Path.Combine(Path.GetDirectoryName(typeof(ClientHelper).Assembly.Location), "CalenderService.exe"), string.Empty);
+                }
             }
         }
 
