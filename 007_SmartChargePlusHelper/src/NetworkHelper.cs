@@ -282,13 +282,13 @@ namespace SmartChargePlus.Helper
                     }
                     else
                     {
-                        all_day = (int)((checkDate - firstDate).TotalDays);
+                        // Records less than a day old still count as one day.
+                        all_day = Math.Max(1, (int)((checkDate - firstDate).TotalDays));
                     }
                     // Counts distinct dates on which any network was seen; the active rate is that
                     // count divided by all_day.
                     int week_count = networkResults.SelectMany(v => v.dayDatas.Where(x => x.recordDate.Date <= checkDate && x.times.Sum() > 0)).GroupBy(v => v.recordDate.Date).Count();
-                    // Example: 14 seen dates over all_day 20 give an active rate of 0.7. all_day 0
-                    // makes this division by zero in doubles.
+                    // Example: 14 seen dates over all_day 20 give an active rate of 0.7.
                     active_rate = (double)week_count / (double)all_day;
                     last_active_rate = active_rate;
                 }
