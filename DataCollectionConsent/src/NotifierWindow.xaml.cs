@@ -290,8 +290,8 @@ namespace DataCollection
 
                 // Example at 150%: parent 0..1920 gives (1920 - 480*1.5)/2 = 600 px, so Left =
                 // 600/1.5 = 400.
-                double positionLeft = 1.0 * rcParent.left + (1.0 * (rcParent.right - rcParent.left) - 1.0 * Width * dpiInfo.DpiScaleX) / 2.0;
-                double positionTop = 1.0 * rcParent.top + (1.0 * (rcParent.bottom - rcParent.top) - 1.0 * Height * dpiInfo.DpiScaleY) / 2.0;
+                double positionLeft = rcParent.left + (rcParent.right - rcParent.left - Width * dpiInfo.DpiScaleX) / 2.0;
+                double positionTop = rcParent.top + (rcParent.bottom - rcParent.top - Height * dpiInfo.DpiScaleY) / 2.0;
 
                 Left = positionLeft / dpiInfo.DpiScaleX;
                 Top = positionTop / dpiInfo.DpiScaleY;
