@@ -355,12 +355,10 @@ namespace DataCollection
             IntPtr hWnd = IntPtr.Zero;
             try
             {
-                // This is a window title, not a class name: FindWindow is called with a null class
-                // and the title string.
-                string windowClassName = ProductUtils.IsConsumer() ? Constants.WINDOW_NAME_LES : Constants.WINDOW_NAME_PST;
+                string windowName = ProductUtils.IsConsumer() ? Constants.WINDOW_NAME_LES : Constants.WINDOW_NAME_PST;
                 // Returns IntPtr.Zero when no top-level window has that exact title, or if the
                 // lookup throws.
-                hWnd = Win32Helper.FindWindow(null, windowClassName);
+                hWnd = Win32Helper.FindWindow(null, windowName);
             }
             catch (Exception ex)
             {
