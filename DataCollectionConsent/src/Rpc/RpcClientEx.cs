@@ -83,10 +83,9 @@ namespace DataCollection.Rpc
             {
                 try
                 {
-                    string result = _rpcClient.MakeRequest(request,
+                    return _rpcClient.MakeRequest(request,
                     (string process) => { return RpcCallbackResult.Completed; },
                     () => { return RpcCallbackResult.Completed; });
-                    return result;
                 }
                 catch (Exception e)
                 {
