@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The consent dialog (001) does not run under Mono: its Agree/Disagree request, built as
+    /// The consent dialog does not run under Mono: its Agree/Disagree request, built as
     /// NotifierWindow.SetEnable builds it, goes through its RpcClientEx to the service stand-in.
     /// </summary>
     public class ConsentDialogTests
