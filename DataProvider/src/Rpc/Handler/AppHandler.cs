@@ -109,8 +109,8 @@ namespace DataCollection.Rpc.Handler
                     {
                         is_app = true;
                     }
-                    var aa = allApps.Where(src => src.app_name == processName && src.is_app == is_app);
-                    if (aa.Count() > 0)
+                    var sameApps = allApps.Where(src => src.app_name == processName && src.is_app == is_app);
+                    if (sameApps.Count() > 0)
                     {
                         var ia = allApps.Where(src => src.app_name == processName && src.is_app == is_app).First();
                         // Peak working set in bytes divided by 1048576 gives MB, rounded to 6
