@@ -112,12 +112,12 @@ namespace DataCollection.Rpc.Handler
                     var sameApps = allApps.Where(src => src.app_name == processName && src.is_app == is_app);
                     if (sameApps.Count() > 0)
                     {
-                        var ia = allApps.Where(src => src.app_name == processName && src.is_app == is_app).First();
+                        var sameApp = allApps.Where(src => src.app_name == processName && src.is_app == is_app).First();
                         // Peak working set in bytes divided by 1048576 gives MB, rounded to 6
                         // places; e.g. 3145728 bytes gives 3.
                         var processWorkingMemory = Math.Round(processes[i].PeakWorkingSet64 / 1048576.0, 6);
-                        ia.memory_working += processWorkingMemory;
-                        ia.ids.Add(processes[i].Id);
+                        sameApp.memory_working += processWorkingMemory;
+                        sameApp.ids.Add(processes[i].Id);
                     }
                     else
                     {
