@@ -102,7 +102,7 @@ namespace DataCollection.DataHelper
               $"OnAlsStateChanged begin, newState:{newState}");
             try
             {
-                var resp = new
+                var info = new
                 {
                     newState = newState
                 };
@@ -110,7 +110,7 @@ namespace DataCollection.DataHelper
                 {
                     type = "DataChange",
                     function = "OnAlsStateChanged",
-                    data = JsonConvert.SerializeObject(resp)
+                    data = JsonConvert.SerializeObject(info)
                 };
                 RpcHelper.Instance.SendMessageToServer(JsonConvert.SerializeObject(message));
             }
