@@ -122,7 +122,7 @@ namespace DataCollection.DataHelper
               $"OnCameraStateChanged begin, newState:{newState}");
             try
             {
-                var obj = new
+                var info = new
                 {
                     newState = newState
                 };
@@ -131,7 +131,7 @@ namespace DataCollection.DataHelper
                 {
                     type = "DataChange",
                     function = "OnCameraStateChanged",
-                    data = JsonConvert.SerializeObject(obj)
+                    data = JsonConvert.SerializeObject(info)
                 };
                 RpcHelper.Instance.SendMessageToServer(JsonConvert.SerializeObject(message));
             }

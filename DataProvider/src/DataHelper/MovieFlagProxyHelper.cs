@@ -99,7 +99,7 @@ namespace DataCollection.DataHelper
               $"OnSystemExecutionStateChanged begin,newState:{newState}");
             try
             {
-                var obj = new
+                var info = new
                 {
                     state = newState
                 };
@@ -108,7 +108,7 @@ namespace DataCollection.DataHelper
                 {
                     type = "DataChange",
                     function = "OnSystemExecutionStateChanged",
-                    data = JsonConvert.SerializeObject(obj)
+                    data = JsonConvert.SerializeObject(info)
                 };
                 RpcHelper.Instance.SendMessageToServer(JsonConvert.SerializeObject(message));
             }
