@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The hardware-scan plug-in (003), called by the service stand-in (or as the service calls it),
+    /// The hardware-scan plug-in, called by the service stand-in (or as the service calls it),
     /// running the diagnostics tool's stand-in.
     /// </summary>
     public class HardwareScanTests

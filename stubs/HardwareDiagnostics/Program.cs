@@ -1,4 +1,4 @@
-// Stand-in for the hardware-diagnostics command-line tool that the hardware-scan plug-in (003) runs. It
+// Stand-in for the hardware-diagnostics command-line tool that the hardware-scan plug-in runs. It
 // reports on made-up devices, as the hardware is not here, in the format the plug-in's CLIParser reads:
 //   HardwareDiagnostics.exe list MODULE...       the devices and tests of the modules
 //   HardwareDiagnostics.exe run MODULE,RESOURCE,DIAGNOSTICID,SHORTNAME...

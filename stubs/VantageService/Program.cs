@@ -16,7 +16,7 @@
 // add-in's endpoint and the reply printed. When the input ends, it stops the add-in and the processes
 // it launched.
 //   VantageService.exe hardwarescan METHOD [PAYLOAD-JSON]
-// calls METHOD of the hardware-scan plug-in (003) through IBaseContract with the payload, and each line
+// calls METHOD of the hardware-scan plug-in through IBaseContract with the payload, and each line
 // of standard input (METHOD [PAYLOAD-JSON]) alongside it, printing each progress message and the result
 // (or METHOD failed: MESSAGE, exit code 2).
 using System;
