@@ -1358,10 +1358,10 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
         private string GetIdByOrginalValue(string line)
         {
             LogUtil.Logger.Log(LogUtil.Logger.Level.Info, "[start] GetIdByOrginalValue");
-            var cleanFiftyCharsLine = line.Trim();
+            var trimmedLine = line.Trim();
             // A valid id has exactly six parts after splitting on ":::" and ".". The fourth part
             // is the test id that is compared with TestInformation.Id.
-            string[] tokens = cleanFiftyCharsLine.Split(new[] { ":::", "." }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tokens = trimmedLine.Split(new[] { ":::", "." }, StringSplitOptions.RemoveEmptyEntries);
 
             if (tokens.Length != 6)
             {
