@@ -1184,7 +1184,7 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
                     doRecoverBadSectorsResponse.Devices.Add(responseObj);
                 }
 
-                int action = CLIRun.Instance.RunDevicesRecoverBadSector(recoverBadSectorsRequest.Devices, (line) =>
+                int returnCode = CLIRun.Instance.RunDevicesRecoverBadSector(recoverBadSectorsRequest.Devices, (line) =>
                 {
                     LogUtil.Logger.Log(LogUtil.Logger.Level.Info, "[DoRecoverBadSectors] recoverBadSectorsResponder: " + line);
 
@@ -1247,7 +1247,7 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
 
                 LogUtil.Logger.Log(VantageService.Utilities.LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
 
-                return (doRecoverBadSectorsResponse, action);
+                return (doRecoverBadSectorsResponse, returnCode);
             }
             catch (Exception ex)
             {
