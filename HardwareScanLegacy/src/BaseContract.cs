@@ -196,7 +196,7 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
                 Id = "do-not-use-cpu",
                 Description = TranslationToken.DO_NOT_USE_CPU,
                 Severity = Message.SeverityType.warning
-            }); ;
+            });
 
 
             //Add CONNECT_TO_POWER message to the responses.
