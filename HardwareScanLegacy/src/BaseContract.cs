@@ -1245,7 +1245,7 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
                     return true;
                 }, CancellationToken.None, _currentExecutionCTS.Token);
 
-                LogUtil.Logger.Log(VantageService.Utilities.LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
+                LogUtil.Logger.Log(LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
 
                 return (doRecoverBadSectorsResponse, returnCode);
             }
@@ -1254,7 +1254,7 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
                 LogUtil.Logger.Log(LogUtil.Logger.Level.Error, "StartRecoverBadSector: there was an exception " + ex.Message);
             }
 
-            LogUtil.Logger.Log(VantageService.Utilities.LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Incomplete Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
+            LogUtil.Logger.Log(LogUtil.Logger.Level.Debug, "StartRecoverBadSector: Incomplete Response " + JsonConvert.SerializeObject(doRecoverBadSectorsResponse));
 
             // After an exception, the cancelled code 1 is returned, so DoRecoverBadSectors does not
             // turn unfinished devices in Testing into Pass.
