@@ -973,7 +973,6 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
             LogUtil.Logger.Log(LogUtil.Logger.Level.Info, "[start] GetDevicesRecoverBadSectors");
             var theInstance = CLIRun.Instance;
 
-            var runningDiag = new RunningDiagnostic();
             var cliTimeout = 0;
 
             // Waits up to 20 × 500 ms = 10 s for a running diagnostic, then interrupts it with
@@ -992,8 +991,6 @@ namespace Evritra.Vantage.HardwareScanLegacy.Modules
             }
 
             var getDevicesRecoverBadSectorsOutput = new StringBuilder();
-
-            Stopwatch watcher = Stopwatch.StartNew();
 
             _semaphore.WaitOne();
 
