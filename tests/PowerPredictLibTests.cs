@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// PowerPredictLib (004) on a database file of its own.
+    /// PowerPredictLib on a database file of its own.
     /// </summary>
     public class PowerPredictLibTests
     {
