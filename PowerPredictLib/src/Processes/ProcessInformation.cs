@@ -250,34 +250,34 @@ namespace PowerPredictLib.Processes
 
                     if (targetApp != null)
                     {
-                        string appPath = "";
                         string productName = "";
+                        string filePath = "";
                         try
                         {
                             // MainModule throws for protected or other-bitness processes; the
                             // inner catch logs that and leaves product_name unchanged.
                             if (processes[i].MainModule != null)
                             {
-                                productName = processes[i].MainModule.FileName;
+                                filePath = processes[i].MainModule.FileName;
                             }
 
-                            if (!string.IsNullOrEmpty(productName) && File.Exists(productName))
+                            if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
                             {
-                                var vInfo = FileVersionInfo.GetVersionInfo(productName);
+                                var vInfo = FileVersionInfo.GetVersionInfo(filePath);
 
-                                if (string.IsNullOrEmpty(appPath))
+                                if (string.IsNullOrEmpty(productName))
                                 {
-                                    appPath = vInfo.ProductName;
+                                    productName = vInfo.ProductName;
                                 }
 
-                                if (string.IsNullOrEmpty(appPath))
+                                if (string.IsNullOrEmpty(productName))
                                 {
-                                    appPath = vInfo.LegalCopyright;
+                                    productName = vInfo.LegalCopyright;
                                 }
                             }
 
                             // Set to an empty string when the executable file cannot be found.
-                            targetApp.product_name = appPath;
+                            targetApp.product_name = productName;
                         }
                         catch (Exception ex)
                         {
