@@ -324,7 +324,7 @@ namespace PowerPredictLib.Processes
             Logging.Logger.Log(Logging.Logger.LogSeverity.Info, "CombinedData begin");
             try
             {
-                bool whether = false;
+                bool skip_insert = false;
                 //收集信息
                 var dic = GaParamHelper.Instance.CollectSpecialGaParam();
                 //取值后分析&计算列表
@@ -353,14 +353,14 @@ namespace PowerPredictLib.Processes
                 {
                     first_json_str = string.Empty;
                     second_json_str = string.Empty;
-                    whether = true;
+                    skip_insert = true;
                 }
 
                 string ap_name = TopAppInformation.Instance.GetActiveWindowProcessName();
 
                 if (string.IsNullOrEmpty(ap_name))
                 {
-                    whether = true;
+                    skip_insert = true;
                     Logging.Logger.Log(Logging.Logger.LogSeverity.Info, $"top_ap_name is null");
                 }
 
@@ -394,7 +394,7 @@ namespace PowerPredictLib.Processes
                     return;
                 }
 
-                if (!whether)
+                if (!skip_insert)
                 {
                     DataBaseHelper.InsertDataToPredictDb(dic);
                 }
