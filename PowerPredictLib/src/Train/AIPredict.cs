@@ -177,7 +177,7 @@ namespace PowerPredictLib.Train
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            bool bflag = false;
+            bool predicted = false;
             try
             {
                 //合并调用保存下来的数据
@@ -189,7 +189,7 @@ namespace PowerPredictLib.Train
                 // the run with no results saved and the UI not called.
                 if (coeffcientList.Count == 0)
                 {
-                    return bflag;
+                    return predicted;
                 }
                 //缩放merge_predict_datas
                 ScaleByCoeffcient(merge_predict_datas, coeffcientList);
@@ -221,7 +221,7 @@ namespace PowerPredictLib.Train
                 if (weights.Count == 0)
                 {
                     Logger.Log(Logger.LogSeverity.Warning, "weight's length is 0.");
-                    return bflag;
+                    return predicted;
                 }
 
                 //对应特征值排序的数组
@@ -232,7 +232,7 @@ namespace PowerPredictLib.Train
                 if (_results.Count == 0)
                 {
                     Logger.Log(Logger.LogSeverity.Warning, "_results's length is 0, run npu fail.");
-                    return bflag;
+                    return predicted;
                 }
                 // Unlike Predict, the total here comes straight from the model output, not from
                 // summing the per-app rates.
@@ -283,7 +283,7 @@ namespace PowerPredictLib.Train
                 PowerPredictLib.Helper.BatteyAIToolHelper.Instance.PredictByNpuInvoke(predict_datas);
                 // True is returned only after results are saved and handed to the UI. Every
                 // earlier exit reports failure, so the caller falls back.
-                bflag = true;
+                predicted = true;
                 advice_infer_time = sw.Elapsed.TotalMilliseconds;
                 
             }
@@ -296,7 +296,7 @@ namespace PowerPredictLib.Train
                 sw.Stop();
             }
             Logger.Log(Logger.LogSeverity.Info, "PredictByNpu End.");
-            return bflag;
+            return predicted;
         }
 
         private static void AddSpecialApp(List<PredictResult> results, double power_all)
