@@ -570,7 +570,7 @@ namespace PowerPredictLib.Train
                             // The log is taken only for a nonzero delay. At zero the
                             // after-coefficient value keeps its prior value, and a negative delay
                             // gives NaN.
-                            app.cpu_usage_of_diff_after_coeffcient = Math.Log((double)app.cpu_usage_of_diff);
+                            app.cpu_usage_of_diff_after_coeffcient = Math.Log(app.cpu_usage_of_diff);
                         }
                         continue;
                     }
