@@ -111,8 +111,6 @@ namespace PowerPredictLib.NPU
 
             List<double[]> combinations = new List<double[]>();
 
-            double[] subset = new double[input.Length];
-
             for (int i = 0; i < input.Length; i++)
             {
                 double[] temp = new double[input.Length];

@@ -476,7 +476,6 @@ namespace PowerPredictLib.Train
                     }
                     else
                     {
-                        LearningInformation tmpASNA = optimizeValues.OrderByDescending(v => v.V).FirstOrDefault();
                         foreach (LearningInformation currentPair in optimizeValues) //optimizeValues is the learned db
                         {
                             if (currentPair.isInitial())

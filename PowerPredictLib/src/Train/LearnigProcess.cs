@@ -79,9 +79,6 @@ namespace PowerPredictLib.Train
                         List<AllApp> all_apps_end = JsonConvert.DeserializeObject<List<AllApp>>(data[Constant.second_key].ToString())!;
                         if (all_apps_start != null && all_apps_end != null)
                         {
-                            //应用较少者没有的进程过滤为0
-                            List<string> first_names = all_apps_start.Select(v => v.app_name).ToList();
-                            var common_proc = all_apps_end.Where(v => !first_names.Contains(v.app_name)).ToList();
                             // Deduplicates by (name, is_app) and keeps the first occurrence, so
                             // when an app is in both snapshots its start-snapshot entry wins.
                             foreach (var item in all_apps_start.Concat(all_apps_end).GroupBy(v => new { name = v.app_name, isapp = v.is_app }).Select(g => g.First()).OrderBy(v => v.app_name).ToList())

@@ -29,13 +29,9 @@ namespace PowerPredictLib.Train
 			NextActionInformation nextActionInformation,
 			int totalLLearning)
 		{
-				int localCount1 = 0;
-
 				try {
 					//action回数ループ
 					foreach (var actionHeaders in actionHeadersList2) {
-
-						localCount1++;
 
 						stopwatch.Restart();
 
@@ -46,7 +42,6 @@ namespace PowerPredictLib.Train
 
 						int seccessCountAmongMultithreadProcess = 0;
 
-						var localDataMatrix = new double[filteredList.Count][];
 						double R2SumAmongMultithreadProcess = 0;
 
 					double R2ExpectValueSumAmongMultithreadProcess = 0;
@@ -193,8 +188,6 @@ namespace PowerPredictLib.Train
         // updated.
         if (currentHeaders.Count > 0)
         {
-          var firstPair = currentHeaders.FirstOrDefault();
-
           var keyCurr = currentHeaders.FirstOrDefault().Key;
           var lastOrDefault = learningInformation.LastOrDefault(x => x.Hash == keyCurr);
           if (lastOrDefault is null)
@@ -263,8 +256,6 @@ namespace PowerPredictLib.Train
 
         if (currentHeaders.Count > 0)
         {
-          var firstPair = currentHeaders.FirstOrDefault();
-
           var keyCurr = currentHeaders.FirstOrDefault().Key;
           var lastOrDefault = learningInformation.LastOrDefault(x => x.Hash == keyCurr);
           if (lastOrDefault is null)

@@ -516,8 +516,6 @@ namespace PowerPredictLib.TrainDebugger
                     // counted.
                     data[8] = finalModel.HeaderWeights.Where(v => v.Values.FirstOrDefault() != 0).Select(v => v.Keys.FirstOrDefault()).Count().ToString();
 
-                    var consts = finalModel.HeaderWeights.Where(v => v.ContainsKey("Constant")).FirstOrDefault();
-
                     foreach (string head in headers)
                     {
                         var temp = finalModel.HeaderWeights.Where(v => v.Keys.Contains(head)).FirstOrDefault();
@@ -622,8 +620,6 @@ namespace PowerPredictLib.TrainDebugger
                     data[6] = learing.TotalLearning.ToString();
                     data[7] = learing.Cycle.ToString();
                     data[8] = learing.HeaderWeights.Where(v => v.Values.FirstOrDefault() != 0).Select(v => v.Keys.FirstOrDefault()).Count().ToString();
-
-                    var consts = learing.HeaderWeights.Where(v => v.ContainsKey("Constant")).FirstOrDefault();
 
                     foreach (string head in headers)
                     {
