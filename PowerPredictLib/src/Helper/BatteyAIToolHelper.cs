@@ -12,30 +12,30 @@ namespace PowerPredictLib.Helper
     {
         public static BatteyAIToolHelper Instance { get; } = new BatteyAIToolHelper();
 
-        private Action<string> _func;
+        private Action<string> _batteryTool;
 
-        private PredictCallback _func1;
+        private PredictCallback _predictCallback;
 
-        private PredictNpuCallback _func2;
+        private PredictNpuCallback _predictByNpuCallback;
 
         /// <summary>
         /// 注册函数指针 用于外层调用
         /// </summary>
         public void RegistBatteryTool(Action<string> func)
         {
-            _func = func;
+            _batteryTool = func;
         }
         /// <summary>
         /// 注册函数指针 用于外层调用
         /// </summary>
         public void RegistPredictCallBack(PredictCallback func)
         {
-            _func1 = func;
+            _predictCallback = func;
         }
 
         public void RegistPredictByNpuCallBack(PredictNpuCallback func)
         {
-            _func2 = func;
+            _predictByNpuCallback = func;
         }
         /// <summary>
         /// 写log
@@ -44,18 +44,18 @@ namespace PowerPredictLib.Helper
         public void AddItem(string item)
         {
             // The callback runs before logging, so an exception in it prevents the log entry.
-            _func?.Invoke(item);
+            _batteryTool?.Invoke(item);
             Logging.Logger.Log(Logging.Logger.LogSeverity.Info, item ?? "");
         }
 
         public void PredictInvoke(List<PredictResult> final_results)
         {
-            _func1?.Invoke(final_results);
+            _predictCallback?.Invoke(final_results);
         }
 
         public void PredictByNpuInvoke(List<PredictResult> final_results)
         {
-            _func2?.Invoke(final_results);
+            _predictByNpuCallback?.Invoke(final_results);
         }
     }
 }
