@@ -34,12 +34,9 @@ namespace PowerPredictLib.Helper
         {
 
             var value = reader.Value;
-            double result = 0.0;
 
             // A JSON null converts to 0; a non-numeric string throws.
-            result = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            
-            return result;
+            return Convert.ToDouble(value, CultureInfo.InvariantCulture);
         }
 
         public override bool CanConvert(Type objectType)

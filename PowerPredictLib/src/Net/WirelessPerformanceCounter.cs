@@ -99,8 +99,7 @@ namespace PowerPredictLib.Net
         {
             try
             {
-                PerformanceCounter counter;
-                counter = new PerformanceCounter
+                PerformanceCounter counter = new PerformanceCounter
                 {
                     CategoryName = this.category_name,
                     CounterName = "Bytes Received/sec",

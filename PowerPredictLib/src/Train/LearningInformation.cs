@@ -49,8 +49,7 @@ namespace PowerPredictLib.Train
 				// record's weights unchanged.
 				weights.Add(new Dictionary<string, double>(w));
 			}
-			LearningInformation info;
-			info = new LearningInformation
+			LearningInformation info = new LearningInformation
 			{
 				Hash = this.Hash,
 				R2 = this.R2,
