@@ -120,7 +120,7 @@ namespace PowerPredictLib.Counter
         {
 			if (value <= 1)
 				return 0;
-            return Math.Round(Math.Log10(value), PowerPredictConfig.Instance.digits);;
+            return Math.Round(Math.Log10(value), PowerPredictConfig.Instance.digits);
         }
 
         public override string[] GetInstances()

@@ -276,7 +276,7 @@ namespace PowerPredictLib.NPU
                 // Returns one value per row from GetAllInputs; the list is empty if any step
                 // fails.
                 using var results = inferenceSession.Run(inputData);
-                outputData = results.First().AsEnumerable<float>().ToList().ToList();
+                outputData = results.First().AsEnumerable<float>().ToList();
 
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace PowerPredictLib.Net
             }
             catch (Exception ex)
             {
-                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter  " + counter_name + " CreateCounter has an exception :" + ex.Message.ToString());
+                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter  " + counter_name + " CreateCounter has an exception :" + ex.Message);
             }
         }
 
@@ -70,13 +70,13 @@ namespace PowerPredictLib.Net
                     if (counters.Where(c => c.InstanceName == instance).Count() == 0)
                     {
                         this.AddCounterByInstance(instance);
-                        Logging.Logger.Log(Logging.Logger.LogSeverity.Info, "WirelessPerformanceCounter RefreshCounter instances: " + instance + " added"); ;
+                        Logging.Logger.Log(Logging.Logger.LogSeverity.Info, "WirelessPerformanceCounter RefreshCounter instances: " + instance + " added");
                     }
                 }
             }
             catch (Exception ex)
             {
-                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter RefreshCounter has an exception :" + ex.Message.ToString());
+                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter RefreshCounter has an exception :" + ex.Message);
             }
         }
 
@@ -113,7 +113,7 @@ namespace PowerPredictLib.Net
             }
             catch (Exception ex)
             {
-                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter AddCounterByInstance has an exception :" + ex.Message.ToString());
+                Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "WirelessPerformanceCounter AddCounterByInstance has an exception :" + ex.Message);
             }
         }
 

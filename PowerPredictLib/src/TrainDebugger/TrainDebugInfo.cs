@@ -478,7 +478,7 @@ namespace PowerPredictLib.TrainDebugger
 
                 // GroupBy keeps keys in order of first appearance, so this removes duplicate names
                 // while keeping the order in which they were met.
-                headers = headers.Select(v => v).GroupBy(v => v).Select(v => v.Key).ToList();
+                headers = headers.GroupBy(v => v).Select(v => v.Key).ToList();
 
 
                 string key = "Constant";
@@ -586,7 +586,7 @@ namespace PowerPredictLib.TrainDebugger
                     headers.AddRange(header_keys);
                 }
 
-                headers = headers.Select(v => v).GroupBy(v => v).Select(v => v.Key).ToList();
+                headers = headers.GroupBy(v => v).Select(v => v.Key).ToList();
 
                 string key = "Constant";
 
