@@ -364,10 +364,10 @@ namespace PowerPredictLib.TrainDebugger
 
                 string header = string.Empty;
                 string data = string.Empty;
-                foreach (CoeffcientDict pickUpApp in coeffcientDicts)
+                foreach (CoeffcientDict coeffcientDict in coeffcientDicts)
                 {
-                    header = header + pickUpApp.app_name + ",";
-                    data += string.Format("{0},", pickUpApp.coeffcient);
+                    header = header + coeffcientDict.app_name + ",";
+                    data += string.Format("{0},", coeffcientDict.coeffcient);
                 }
 
                 csv_lines.Add(header);
