@@ -445,15 +445,15 @@ namespace PowerPredictLib.Train
 					// The items are sorted before hashing, so the same set always gets the same
 					// key whatever its order. The items are joined with no separator.
 					var itemList = combination.OrderBy(item => item).ToList();
-					var AndJoinedListByComma = "";
+					var joinedItems = "";
 					var resultList = new List<string>();
 
 					foreach (var item in itemList) {
 						resultList.Add(item);
-						AndJoinedListByComma += item;
+						joinedItems += item;
 
 					}
-					var hash = BasicProcess.MakeHash(AndJoinedListByComma);
+					var hash = BasicProcess.MakeHash(joinedItems);
 					// Sets that give the same hash overwrite each other, so each distinct set is
 					// kept only once.
 					generatedHeaderListHash[hash] = resultList;
@@ -494,15 +494,15 @@ namespace PowerPredictLib.Train
 				//L1階層の組み合わせリストから、L2階層の組み合わせリストを生成
 				foreach (var combination in arrays) {
 					var itemList = combination.OrderBy(item => item).ToList();
-					var AndJoinedListByComma = "";
+					var joinedItems = "";
 					var resultList = new List<string>();
 
 					foreach (var item in itemList) {
 						resultList.Add(item);
-						AndJoinedListByComma += item;
+						joinedItems += item;
 
 					}
-					var hash = BasicProcess.MakeHash(AndJoinedListByComma);
+					var hash = BasicProcess.MakeHash(joinedItems);
 					addedHeadersAllLearning[hash] = resultList;
 
 				}
