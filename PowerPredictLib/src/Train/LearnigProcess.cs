@@ -67,7 +67,7 @@ namespace PowerPredictLib.Train
                 var prior_names = AIPredict.GetBestWeights().Select(v => v.Key).ToList();
 
                 //应用，进程
-                List<PickUpApp> top_30_datas = new List<PickUpApp>();
+                List<PickUpApp> counted_apps = new List<PickUpApp>();
                 //统计时间断中使用的应用
                 foreach (var data in datas)
                 {
@@ -93,7 +93,7 @@ namespace PowerPredictLib.Train
                                     // the number of samples.
                                     result_name = result_name.SplitSuffix();
                                 }
-                                var execute = top_30_datas.Where(v => v.app_name == result_name && v.is_app == item.is_app).FirstOrDefault();
+                                var execute = counted_apps.Where(v => v.app_name == result_name && v.is_app == item.is_app).FirstOrDefault();
                                 if (execute != null)
                                 {
                                     execute.total_cpu_usage_of_diff += item.cpu_usage_of_diff;
@@ -101,7 +101,7 @@ namespace PowerPredictLib.Train
                                 }
                                 else
                                 {
-                                    top_30_datas.Add(new PickUpApp
+                                    counted_apps.Add(new PickUpApp
                                     {
                                         app_name = result_name,
                                         is_app = item.is_app,
@@ -114,9 +114,9 @@ namespace PowerPredictLib.Train
                     }
                 }
                 //应用名的名字个数超过阈值
-                top_30_datas = top_30_datas.Where(v => v.count >= PowerPredictConfig.Instance.datas_limit).ToList();
+                counted_apps = counted_apps.Where(v => v.count >= PowerPredictConfig.Instance.datas_limit).ToList();
                 //各个时间断中的应用平均
-                List<PickUpApp> average_proc = top_30_datas.OrderByDescending(v => v.average_cpu_usage_of_diff).Take(length).ToList();
+                List<PickUpApp> average_proc = counted_apps.OrderByDescending(v => v.average_cpu_usage_of_diff).Take(length).ToList();
                 // Names from the best weights are appended even outside the top length, but only
                 // if they passed the datas_limit filter. Matching uses the name only, not is_app.
                 foreach (var key in prior_names)
@@ -124,7 +124,7 @@ namespace PowerPredictLib.Train
                     var execute_app = average_proc.Where(v => v.app_name.Equals(key)).FirstOrDefault();
                     if (execute_app == null)
                     {
-                        execute_app = top_30_datas.Where(v => v.app_name.Equals(key)).FirstOrDefault();
+                        execute_app = counted_apps.Where(v => v.app_name.Equals(key)).FirstOrDefault();
                         if (execute_app != null)
                         {
                             average_proc.Add(execute_app);
@@ -136,7 +136,7 @@ namespace PowerPredictLib.Train
                 // compared case-sensitively.
                 foreach (var mustAppName in mustAppNames)
                 {
-                    var mustApp = top_30_datas.Where(v => v.app_name == mustAppName).FirstOrDefault();
+                    var mustApp = counted_apps.Where(v => v.app_name == mustAppName).FirstOrDefault();
                     var hadApp = average_proc.Where(v => v.app_name == mustAppName).FirstOrDefault();
                     if (mustApp != null && hadApp == null)
                     {
