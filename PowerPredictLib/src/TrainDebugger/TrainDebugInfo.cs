@@ -117,11 +117,11 @@ namespace PowerPredictLib.TrainDebugger
                     // Each row holds two JSON lists of per-app usage under these two keys. A row
                     // missing either key, or with JSON that does not parse, throws. The catch
                     // below then swallows the error and no file is written.
-                    string obj_utilization_cpu_taskmanager_runtime = data[Constant.first_key].ToString();
-                    string obj_utilization_cpu_taskmanager_runtime_modern = data[Constant.second_key].ToString();
+                    string first_way_json = data[Constant.first_key].ToString();
+                    string second_way_json = data[Constant.second_key].ToString();
 
-                    List<AllApp> allApps1 = JsonConvert.DeserializeObject<List<AllApp>>(obj_utilization_cpu_taskmanager_runtime);
-                    List<AllApp> allApps2 = JsonConvert.DeserializeObject<List<AllApp>>(obj_utilization_cpu_taskmanager_runtime_modern);
+                    List<AllApp> allApps1 = JsonConvert.DeserializeObject<List<AllApp>>(first_way_json);
+                    List<AllApp> allApps2 = JsonConvert.DeserializeObject<List<AllApp>>(second_way_json);
 
                     List<string> app_name1 = allApps1.Select(v => v.app_name).ToList();
                     List<string> app_name2 = allApps2.Select(v => v.app_name).ToList();
@@ -167,11 +167,11 @@ namespace PowerPredictLib.TrainDebugger
                         splitted_data.Add(header_name, string.Empty);
                     }
 
-                    string obj_utilization_cpu_taskmanager_runtime = data[Constant.first_key].ToString();
-                    string obj_utilization_cpu_taskmanager_runtime_modern = data[Constant.second_key].ToString();
+                    string first_way_json = data[Constant.first_key].ToString();
+                    string second_way_json = data[Constant.second_key].ToString();
 
-                    List<AllApp> allApps1 = JsonConvert.DeserializeObject<List<AllApp>>(obj_utilization_cpu_taskmanager_runtime);
-                    List<AllApp> allApps2 = JsonConvert.DeserializeObject<List<AllApp>>(obj_utilization_cpu_taskmanager_runtime_modern);
+                    List<AllApp> allApps1 = JsonConvert.DeserializeObject<List<AllApp>>(first_way_json);
+                    List<AllApp> allApps2 = JsonConvert.DeserializeObject<List<AllApp>>(second_way_json);
 
                     List<string> app_names = allApps1.Select(v => v.app_name).ToList();
                     List<string> app_names_modern = allApps2.Select(v => v.app_name).ToList();
