@@ -534,7 +534,7 @@ namespace PowerPredictLib.Train
                 // totalLearning continues numbering across windows, l_cycle_time per outer cycle.
                 // For example, cycle 3 with 5 cycles per run starts at 10.
                 int totalLearning = (PowerPredictConfig.Instance.cycle - 1) * (PowerPredictConfig.Instance.l_cycle_time); 
-                int totalChange = 0;
+                int incOrDec = 0;
                 // The search needs more than two features to add or drop from. It stops after
                 // l_cycle_time cycles or once the chosen set has no headers left.
                 while (cycle < PowerPredictConfig.Instance.l_cycle_time && startWeight - 2 > 0)
@@ -550,25 +550,25 @@ namespace PowerPredictLib.Train
                     {
                         currentHeaders2[item.Key] = new List<string>(item.Value);
                     }
-                    totalChange = 1;
+                    incOrDec = 1;
                     // Both add and drop candidates are scored into optimizeValuesForSearch and
                     // nextActionInformation. The keys of the best two candidates come back through
                     // first and second ProceededKey.
-                    Reinforcement.DecrIncParameters(filteredList, validationList, totalChange, actionHeadersList, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
+                    Reinforcement.DecrIncParameters(filteredList, validationList, incOrDec, actionHeadersList, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
 
                     var dropHeadersList = Reinforcement.GetCombinations2(headers, proceededKey, startWeight - 1);
                     foreach (var item in dropHeadersList)
                     {
                         currentHeaders2[item.Key] = new List<string>(item.Value);
                     }
-                    totalChange = -1;
-                    Reinforcement.DecrIncParameters(filteredList, validationList, totalChange, dropHeadersList, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
+                    incOrDec = -1;
+                    Reinforcement.DecrIncParameters(filteredList, validationList, incOrDec, dropHeadersList, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
 
                     if (PowerPredictConfig.Instance.option == 1)
                     {
                         currentHeaders2[proceededKey] = new List<string>(headers[proceededKey]);
-                        totalChange = 0;
-                        Reinforcement.DecrIncParameters(filteredList, validationList, totalChange, headers, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
+                        incOrDec = 0;
+                        Reinforcement.DecrIncParameters(filteredList, validationList, incOrDec, headers, currentHeaders, optimizeValuesForSearch, nextActionInformation, totalLearning);
                     }
 
                     BatteyAIToolHelper.Instance.AddItem($"Cycle:{PowerPredictConfig.Instance.cycle}, totalLLearning:{totalLearning},CurrProcessKey:{proceededKey}.");
