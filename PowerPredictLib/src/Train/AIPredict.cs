@@ -405,10 +405,10 @@ namespace PowerPredictLib.Train
                     while (!weightReader.EndOfStream)
                     {
                         line = weightReader.ReadLine();
-                        string[] tmp = line.Split(',');
+                        string[] fields = line.Split(',');
                         // Only the names in the first column are kept, and every weight is set to
                         // 0. A repeated name throws, and the names read so far are returned.
-                        weights.Add(tmp[0], 0);//权重不重要了
+                        weights.Add(fields[0], 0);//权重不重要了
                     }
                 }
             }
