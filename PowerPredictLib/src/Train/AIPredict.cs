@@ -143,17 +143,17 @@ namespace PowerPredictLib.Train
                 var predict_datas = new List<PredictResult>();
                 // The saved and displayed order is Other, then APP, then Broswer, then Service,
                 // each group sorted by energy_percent from highest to lowest.
-                var predict_datas1 = results.Where(v => v.type == AppType.Other).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas2 = results.Where(v => v.type == AppType.APP).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas3 = results.Where(v => v.type == AppType.Broswer).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas4 = results.Where(v => v.type == AppType.Service).OrderByDescending(v => v.energy_percent).ToList();
-                predict_datas.AddRange(predict_datas1);
-                predict_datas.AddRange(predict_datas2);
-                predict_datas.AddRange(predict_datas3);
-                predict_datas.AddRange(predict_datas4);
+                var other_datas = results.Where(v => v.type == AppType.Other).OrderByDescending(v => v.energy_percent).ToList();
+                var app_datas = results.Where(v => v.type == AppType.APP).OrderByDescending(v => v.energy_percent).ToList();
+                var browser_datas = results.Where(v => v.type == AppType.Broswer).OrderByDescending(v => v.energy_percent).ToList();
+                var service_datas = results.Where(v => v.type == AppType.Service).OrderByDescending(v => v.energy_percent).ToList();
+                predict_datas.AddRange(other_datas);
+                predict_datas.AddRange(app_datas);
+                predict_datas.AddRange(browser_datas);
+                predict_datas.AddRange(service_datas);
 
                 // Only the APP group is passed to the debug dump.
-                TrainDebugInfo.predict_data_and_predict_value(merge_predict_datas, predict_datas2);
+                TrainDebugInfo.predict_data_and_predict_value(merge_predict_datas, app_datas);
                 SavePredictResults(predict_datas);
                 //UI线程执行回调函数
                 PowerPredictLib.Helper.BatteyAIToolHelper.Instance.PredictInvoke(predict_datas);
@@ -268,16 +268,16 @@ namespace PowerPredictLib.Train
                 SetAdviceResults(constant, results);
                 AddSpecialApp(results, power_all);
                 var predict_datas = new List<PredictResult>();
-                var predict_datas1 = results.Where(v => v.type == AppType.Other).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas2 = results.Where(v => v.type == AppType.APP).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas3 = results.Where(v => v.type == AppType.Broswer).OrderByDescending(v => v.energy_percent).ToList();
-                var predict_datas4 = results.Where(v => v.type == AppType.Service).OrderByDescending(v => v.energy_percent).ToList();
-                predict_datas.AddRange(predict_datas1);
-                predict_datas.AddRange(predict_datas2);
-                predict_datas.AddRange(predict_datas3);
-                predict_datas.AddRange(predict_datas4);
+                var other_datas = results.Where(v => v.type == AppType.Other).OrderByDescending(v => v.energy_percent).ToList();
+                var app_datas = results.Where(v => v.type == AppType.APP).OrderByDescending(v => v.energy_percent).ToList();
+                var browser_datas = results.Where(v => v.type == AppType.Broswer).OrderByDescending(v => v.energy_percent).ToList();
+                var service_datas = results.Where(v => v.type == AppType.Service).OrderByDescending(v => v.energy_percent).ToList();
+                predict_datas.AddRange(other_datas);
+                predict_datas.AddRange(app_datas);
+                predict_datas.AddRange(browser_datas);
+                predict_datas.AddRange(service_datas);
 
-                TrainDebugInfo.predict_data_and_predict_value(merge_predict_datas, predict_datas2);
+                TrainDebugInfo.predict_data_and_predict_value(merge_predict_datas, app_datas);
                 SavePredictResults(predict_datas);
                 //UI线程执行回调函数
                 PowerPredictLib.Helper.BatteyAIToolHelper.Instance.PredictByNpuInvoke(predict_datas);
