@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Starts the DataCollection add-in (005) through the service stand-in once, with the user's
+    /// Starts the DataCollection add-in through the service stand-in once, with the user's
     /// consent, a battery, the registry and a busy white-listed app, and changes a watched registry value.
     /// </summary>
     public class AddinRun : IDisposable

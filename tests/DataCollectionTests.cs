@@ -14,7 +14,7 @@ using AppHandler = provider::DataCollection.Rpc.Handler.AppHandler;
 namespace Tests
 {
     /// <summary>
-    /// The add-in's (005) state changes and the DataProvider's app handler, in this process.
+    /// The DataCollection add-in's state changes and the DataProvider's app handler, in this process.
     /// </summary>
     public class DataCollectionTests
     {
