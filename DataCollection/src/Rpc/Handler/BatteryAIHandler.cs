@@ -252,7 +252,7 @@ namespace DataCollection.Rpc.Handler
                     var without_special = usbRatePredictValue.predict_all - sum_usb_rate;
                     var uiResult = new UIResult();
                     uiResult.appName = usbItem.DisplayName;
-                    uiResult.appType = (int)2;
+                    uiResult.appType = (int)AppType.USB;
                     uiResult.processesName = Constant.caltetix_usb_name;
                     uiResult.predict_energy_rate = sum_usb_rate;
                     uiResult.predict_all = usbRatePredictValue.predict_all;
@@ -271,7 +271,7 @@ namespace DataCollection.Rpc.Handler
                     var uiResult = new UIResult();
                     uiResult.appName = displayItem.DisplayName;
                     uiResult.remainTime = (int)(effectiveLifeTime * secondDisplayPredictValue.energy_percent);
-                    uiResult.appType = (int)3;
+                    uiResult.appType = (int)AppType.Display;
                     uiResult.processesName = Constant.caltetix_display_name;
                     uiResult.predict_energy_rate = secondDisplayPredictValue.predict_energy_rate;
                     uiResult.predict_all = secondDisplayPredictValue.predict_all;
