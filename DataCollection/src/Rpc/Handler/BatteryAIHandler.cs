@@ -211,10 +211,10 @@ namespace DataCollection.Rpc.Handler
                     var app = special_apps.Where(v => v.processName == item.processesName).FirstOrDefault();
                     if (app != null)
                     {
-                        var flag = contorllerApps.Contains(item.processesName);
+                        var appFlag = contorllerApps.Contains(item.processesName);
                         var serviceFlag = contorllerApps.Contains(item.processesName + "$CALTETIX_SERVICE$");
                         double system_energy = 0;
-                        if (flag)
+                        if (appFlag)
                         {
                             system_energy = item.predict_energy_rate;
                         }
