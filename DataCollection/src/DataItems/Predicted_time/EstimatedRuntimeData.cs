@@ -53,7 +53,7 @@ namespace DataCollection.DataItems.Predicted_time
                 base.Initialize();
                 // The timer starts when the state begins. If it runs the full ten minutes, the
                 // start values are captured.
-                _estimated_timer = new Timer(600000);
+                _estimated_timer = new Timer(Constants.ESTIMATEDRUNTIME_10MIN_TIMER);
                 _estimated_timer.Elapsed += OnEstimatedTimerElapsed;
                 _estimated_timer?.Start();
                 // This marks the start of the first state, so the first refresh or update can
@@ -123,7 +123,7 @@ namespace DataCollection.DataItems.Predicted_time
                 // A state shorter than ten minutes never let the timer capture a start value.
                 // Zeroing the start values keeps a reading from an earlier state from being paired
                 // with this end.
-                if (state_duration < 10)
+                if (state_duration < Constants.ESTIMATEDRUNTIME_10MIN)
                 {
                     Logger.Log(Logger.LogSeverity.Info, "RefreshData reset _win_estimated_runtime_start and _ap_estimated_runtime_start");
                     _win_estimated_runtime_start = 0;
@@ -316,7 +316,7 @@ namespace DataCollection.DataItems.Predicted_time
                 int state_duration = (int)(Convert.ToDateTime(_state_end_time) - Convert.ToDateTime(_state_start_time)).TotalMinutes;
                 Logger.Log(Logger.LogSeverity.Info, $"OnDataUpdateEvent _state_end_time:{_state_end_time} state_duration:{state_duration}");
                 _state_start_time = _state_end_time;
-                if (state_duration < 10)
+                if (state_duration < Constants.ESTIMATEDRUNTIME_10MIN)
                 {
                     Logger.Log(Logger.LogSeverity.Info, "OnDataUpdateEvent reset _win_estimated_runtime_start and _ap_estimated_runtime_start");
                     _win_estimated_runtime_start = 0;
