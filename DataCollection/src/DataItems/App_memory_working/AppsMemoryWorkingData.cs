@@ -54,10 +54,10 @@ namespace DataCollection.DataItems.App_memory_working
             try
             {
                 Logger.Log(Logger.LogSeverity.Info, "GetAppsMemoryWorking  begin");
-                List<AllApp> others = GAAppCollection.Instance.GetApps();
-                if (others != null)
+                List<AllApp> apps = GAAppCollection.Instance.GetApps();
+                if (apps != null)
                 {
-                    foreach (var item in others)
+                    foreach (var item in apps)
                     {
                         // A null app_name becomes "_memory_working". Repeated names throw on Add
                         // and stop the loop.
