@@ -57,14 +57,14 @@ namespace DataCollection.DataItems.App_cpu_time
             {
                 Logger.Log(Logger.LogSeverity.Info, $"GetAppsCpuTime  begin");
 
-                var _appCollectionRef = GAAppCollection.Instance.GetApps();
-                if(_appCollectionRef != null)
+                var apps = GAAppCollection.Instance.GetApps();
+                if(apps != null)
                 {
-                    foreach (var _app in _appCollectionRef)
+                    foreach (var app in apps)
                     {
                         // Dictionary.Add throws on a repeated app name. The catch then stops the
                         // loop, and session_id is not added.
-                        values.Add(_app.app_name + "_cpu_time", _app.cpu_usage_of_diff);
+                        values.Add(app.app_name + "_cpu_time", app.cpu_usage_of_diff);
                     }
                 }
                 // This sits inside the try, so any earlier exception leaves session_id out of the
