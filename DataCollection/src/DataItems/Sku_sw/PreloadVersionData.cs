@@ -169,9 +169,9 @@ namespace DataCollection.DataItems.Sku_sw
                 // stores.
                 _readerOptions.ArchiveEncoding.Default = Encoding.GetEncoding("utf-8");
                 _readerOptions.Password = "<ARCHIVE_PASSWORD>";
-                using (var retd = SharpCompress.Archives.ArchiveFactory.Open(modelFilepath, _readerOptions))
+                using (var archive = SharpCompress.Archives.ArchiveFactory.Open(modelFilepath, _readerOptions))
                 {
-                    foreach (var entry in retd.Entries)
+                    foreach (var entry in archive.Entries)
                     {
                         if (!entry.IsDirectory)
                         {
