@@ -66,12 +66,12 @@ namespace DataCollection.DataItems.Sku_sw
                 IEnumerable<Package> allPackages = PackageManager.FindPackages();
                 // The product type chooses which package name is searched for; only the package
                 // name is compared, not the full name.
-                string packageFullName = ProductUtils.IsConsumer() ? "B3CD3740.LAVIE5.0" : "B3CD3740.PC3.0";
+                string packageName = ProductUtils.IsConsumer() ? "B3CD3740.LAVIE5.0" : "B3CD3740.PC3.0";
                 foreach (var item in allPackages)
                 {
                     // The first package with that name wins; if none matches, the version stays
                     // empty.
-                    if (item.Id.Name == packageFullName)
+                    if (item.Id.Name == packageName)
                     {
                         var version = item.Id.Version;
                         // Gives four dotted parts, for example 5.0.12.0.
