@@ -60,10 +60,10 @@ namespace DataCollection.DataItems.Sku_sw
             string appVersion = string.Empty;
             try
             {
-                var PackageManager = new PackageManager();
+                var packageManager = new PackageManager();
 
                 // Retrieve the Package Information
-                IEnumerable<Package> allPackages = PackageManager.FindPackages();
+                IEnumerable<Package> allPackages = packageManager.FindPackages();
                 // The product type chooses which package name is searched for; only the package
                 // name is compared, not the full name.
                 string packageName = ProductUtils.IsConsumer() ? "B3CD3740.LAVIE5.0" : "B3CD3740.PC3.0";
