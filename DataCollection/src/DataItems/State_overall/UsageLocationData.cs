@@ -174,7 +174,7 @@ namespace DataCollection.DataItems.State_overall
             {
                 if (RegistryUtils.IsRegKeyExisting(RegistryHive.LocalMachine, @"SOFTWARE\CALTETIX\NPSpeed\Network", "network"))
                 {
-                    String json_string = (String)RegistryUtils.GetRegKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\CALTETIX\NPSpeed\Network\" + "network", "network")?.ToString();
+                    String json_string = RegistryUtils.GetRegKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\CALTETIX\NPSpeed\Network\" + "network", "network")?.ToString();
                     if (!String.IsNullOrEmpty(json_string))
                     {
                         var jsonObject = JsonSerializer.Deserialize<Dictionary<string, object>>(json_string);
