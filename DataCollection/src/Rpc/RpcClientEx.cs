@@ -17,7 +17,7 @@ namespace DataCollection.Rpc
         {
              // This endpoint must match the one RpcService.Start uses by default, or requests
              // reach no server.
-             _rpcClient = new Evritra.Vantage.RpcClient("1B730CEB-F3EB-4A63-86F5-17FF8841F572");
+             _rpcClient = new Evritra.Vantage.RpcClient(Constants.RPC_ENDPOINT_GUID);
         }
         public RpcClientEx(string endpoint)
         {

@@ -35,7 +35,7 @@ namespace DataCollection.Rpc
             {
                 _rpc_server = new RpcService();
                 // A false result is only logged; launching still goes ahead.
-                var isStarted = _rpc_server.Start("1B730CEB-F3EB-4A63-86F5-17FF8841F572");
+                var isStarted = _rpc_server.Start(Constants.RPC_ENDPOINT_GUID);
                 Logger.Log(Logger.LogSeverity.Info, $"Initialize rpc server started: {isStarted}");
 
                 LaunchDataProvider();

@@ -15,7 +15,7 @@ namespace DataCollection.Rpc
         private Evritra.Vantage.RpcServer _rpc_server;
         private string _end_point = string.Empty;
 
-        public bool Start(string endpoint = "1B730CEB-F3EB-4A63-86F5-17FF8841F572")
+        public bool Start(string endpoint = Constants.RPC_ENDPOINT_GUID)
         {
             Logger.Log(Logger.LogSeverity.Info, "Start begin");
             var retValue = false;
