@@ -49,10 +49,10 @@ namespace DataCollection.DataItems.State_battery_app
                 {
                     switch (_report_ecomode)
                     {
-                        case 1:
+                        case Constants.ECO_MODE_LONGBATTERY:
                             ret_value = "ロングバッテリー";
                             break;
-                        case 2:
+                        case Constants.ECO_MODE_ECO:
                             ret_value = "ECO";
                             break;
                         default:
