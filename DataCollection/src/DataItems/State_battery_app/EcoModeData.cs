@@ -248,9 +248,9 @@ namespace DataCollection.DataItems.State_battery_app
                     if (_old_ecomode != _new_ecomode)
                     {
                         Logger.Log(LogSeverity.Info, "OnRegChangedHandleEvent StateChanged occured");
-                        bool suc1 = StateChanged(false);
-                        Logger.Log(LogSeverity.Info, "OnRegChangedHandleEvent StateChanged result:" + suc1);
-                        if (!suc1)
+                        bool result = StateChanged(false);
+                        Logger.Log(LogSeverity.Info, "OnRegChangedHandleEvent StateChanged result:" + result);
+                        if (!result)
                         {
                             _report_ecomode = _new_ecomode;
                             // If notification failed, both report fields are advanced to current

@@ -247,9 +247,9 @@ namespace DataCollection.DataItems.State_battery_app
                     if (_old_calender != _new_calender)
                     {
                         Logger.Log(LogSeverity.Info, "OnCalenderRegistryKeyValueChanged StateChanged occured");
-                        bool suc1 = StateChanged(false);
-                        Logger.Log(LogSeverity.Info, "OnCalenderRegistryKeyValueChanged StateChanged result:" + suc1);
-                        if (!suc1)
+                        bool result = StateChanged(false);
+                        Logger.Log(LogSeverity.Info, "OnCalenderRegistryKeyValueChanged StateChanged result:" + result);
+                        if (!result)
                         {
                             // If the notification failed, nothing consumed the earlier value. The
                             // report field is moved to the new state so a later read does not
