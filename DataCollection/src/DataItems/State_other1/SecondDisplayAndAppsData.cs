@@ -39,7 +39,7 @@ namespace DataCollection.DataItems.State_other1
 
                 // A failed count read yields 0 from GetDisplayCount, so an error is reported as
                 // "off" rather than thrown.
-                _new_if_second_display = GetDisplayCount() >= 2;
+                _new_if_second_display = GetDisplayCount() >= Constants.SECOND_DISPLAY_COUNT;
 
                 // Start with all three states equal so the first read of SecondDisplay reports the
                 // current state and no change is pending.
@@ -76,7 +76,7 @@ namespace DataCollection.DataItems.State_other1
 
                 // Refresh resyncs all three states to the live count, dropping any change that
                 // OnDisplayCountChanged left pending for the next read.
-                _new_if_second_display = GetDisplayCount() >= 2;
+                _new_if_second_display = GetDisplayCount() >= Constants.SECOND_DISPLAY_COUNT;
 
                 _old_if_second_display = _new_if_second_display;
                 _report_if_second_display = _old_if_second_display;
@@ -145,7 +145,7 @@ namespace DataCollection.DataItems.State_other1
                     // Put the pre-change state in the report slot so the next SecondDisplay read
                     // reflects the state before this change.
                     _report_if_second_display = _old_if_second_display;
-                    _new_if_second_display = displayCount >= 2;
+                    _new_if_second_display = displayCount >= Constants.SECOND_DISPLAY_COUNT;
                     Logger.Log(Logger.LogSeverity.Info, string.Format("OnDisplayCountChanged, oldstate: {0}, newstate: {1}", _old_if_second_display, _new_if_second_display));
 
                     // Only a real on/off transition raises StateChanged. For example, going from 2
@@ -182,7 +182,7 @@ namespace DataCollection.DataItems.State_other1
         /// </summary>
         public string RealTimeValue()
         {
-            if (GetDisplayCount() >= 2)
+            if (GetDisplayCount() >= Constants.SECOND_DISPLAY_COUNT)
             {
                 return "on";
             }
