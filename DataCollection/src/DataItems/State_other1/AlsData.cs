@@ -31,8 +31,8 @@ namespace DataCollection.DataItems.State_other1
             {
                 base.Initialize();
                 var alsSupport = bool.Parse(DataProviderHelper.Instance.RequestData("state_other1", "als_issupport"));
-            // Stays 0 when the reply fails to parse, so Als reports "unsupported".
-            _als_support = alsSupport ? 1 : 0;
+                // Stays 0 when the reply fails to parse, so Als reports "unsupported".
+                _als_support = alsSupport ? 1 : 0;
             }
             catch (Exception e)
             {
