@@ -114,7 +114,7 @@ namespace DataCollection.DataItems.State_other1
                     // Updates are dropped while any eco mode other than 0 is active. Old is not
                     // advanced either, so the next event after eco mode ends is compared against
                     // the last value accepted.
-                    if ((curMode != 0))
+                    if (curMode != Constants.ECO_MODE_DEFAULT)
                     {
                         Logger.Log(Logger.LogSeverity.Warning, "OnAlsStateChanged, skip to update als state, return");
                         return;
