@@ -70,16 +70,16 @@ namespace DataCollection.DataItems.State_battery_app
                     // check below overrides it.
                     switch (_new_smartcharge_automode)
                     {
-                        case 1:
+                        case Constants.SMARTCHARGE_AUTOPROFILE1:
                             retVal = modeReversed ? "auto_profile1_night" : "auto_profile1";
                             break;
-                        case 2:
+                        case Constants.SMARTCHARGE_AUTOPROFILE2:
                             retVal = modeReversed ? "auto_profile2_night" : "auto_profile2";
                             break;
-                        case 3:
+                        case Constants.SMARTCHARGE_AUTOPROFILE3:
                             retVal = modeReversed ? "auto_profile3_night" : "auto_profile3";
                             break;
-                        case 4:
+                        case Constants.SMARTCHARGE_AUTOPROFILE4:
                             retVal = modeReversed ? "auto_profile4_night" : "auto_profile4";
                             break;
                         default:
