@@ -147,10 +147,10 @@ namespace DataCollection.DataItems.State_overall
                 // reads as "uncertain".
                 switch (_report_user_location)
                 {
-                    case "2":
+                    case Constants.USAGE_LOCATION_OUTDAY:
                         location = "outdoor";
                         break;
-                    case "1":
+                    case Constants.USAGE_LOCATION_BASE:
                         location = "base";
                         break;
                     default:
