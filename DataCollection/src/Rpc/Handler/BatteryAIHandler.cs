@@ -48,37 +48,37 @@ namespace DataCollection.Rpc.Handler
             var retValue = new List<string>();
             try
             {
-                List<AppInfo> autoStartUpPath = new List<AppInfo>();
+                List<AppInfo> autoStartUpApps = new List<AppInfo>();
                 string startUpPath = UserFolderHelper.GetLocalAppDataPath()+ StartMenuScanner.StartMenuScanner.EnvironmentPath.NECPCSettingsBatteryAIDir2+ "\\autoStartUp.json";
                 Logger.Log(Logger.LogSeverity.Info, "GetStartupApps begin.");
                 // A missing file leaves the list empty, so no app counts as auto-start.
                 if (System.IO.File.Exists(startUpPath))
                 {
-                    autoStartUpPath = JsonConvert.DeserializeObject<List<AppInfo>>(System.IO.File.ReadAllText(startUpPath));
+                    autoStartUpApps = JsonConvert.DeserializeObject<List<AppInfo>>(System.IO.File.ReadAllText(startUpPath));
                 }
                 HashSet<string> uwp_familynames = new HashSet<string>();
                 // Walks backwards so RemoveAt does not shift entries still to be visited.
-                for (int i = autoStartUpPath.Count-1; i>=0; i--)
+                for (int i = autoStartUpApps.Count-1; i>=0; i--)
                 {
                     foreach (var exceptProcess in SpecialAppManager.GetExceptAutoStartProcess())
                     {
                         // Matches a substring in either case, so partial names also exclude an
                         // entry.
-                        if (autoStartUpPath[i].ExePath.ToUpper().Contains(exceptProcess.ToUpper()) ||
-                            autoStartUpPath[i].ExePath.ToLower().Contains(exceptProcess.ToLower()))
+                        if (autoStartUpApps[i].ExePath.ToUpper().Contains(exceptProcess.ToUpper()) ||
+                            autoStartUpApps[i].ExePath.ToLower().Contains(exceptProcess.ToLower()))
                         {
-                            if(!string.IsNullOrEmpty(autoStartUpPath[i].FamilyName))
-                                uwp_familynames.Add(autoStartUpPath[i].FamilyName);
-                            autoStartUpPath.RemoveAt(i);
+                            if(!string.IsNullOrEmpty(autoStartUpApps[i].FamilyName))
+                                uwp_familynames.Add(autoStartUpApps[i].FamilyName);
+                            autoStartUpApps.RemoveAt(i);
                             break;
                         }
                     }
                 }
                 // Entries with a null family name stay unless a null name was added, which the
                 // empty check above prevents.
-                autoStartUpPath = autoStartUpPath.Where(v => !uwp_familynames.Contains(v.FamilyName)).ToList();
-                retValue = autoStartUpPath.Select(v => v.ExePath).ToList();
-                Logger.Log(Logger.LogSeverity.Info, $"GetStartupApps end. {autoStartUpPath.Count()}");
+                autoStartUpApps = autoStartUpApps.Where(v => !uwp_familynames.Contains(v.FamilyName)).ToList();
+                retValue = autoStartUpApps.Select(v => v.ExePath).ToList();
+                Logger.Log(Logger.LogSeverity.Info, $"GetStartupApps end. {autoStartUpApps.Count()}");
             }
             catch (Exception ex)
             {
