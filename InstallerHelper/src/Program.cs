@@ -103,10 +103,10 @@ namespace Evritra.VantageService.InstallerHelper
             try
 
             {
-                using (var a = Registry.LocalMachine.CreateSubKey("SOFTWARE\\CALTETIX\\Upgrade"))
+                using (var upgradeKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\CALTETIX\\Upgrade"))
                 {
-                    if (a != null)
-                        a.SetValue("installPosition", 100);
+                    if (upgradeKey != null)
+                        upgradeKey.SetValue("installPosition", 100);
                 }
 
 
