@@ -46,7 +46,7 @@ namespace Evritra.VantageService.InstallerHelper.Services
             try
             {
                 var firstMatch = EligibilityFilter.GetFirstApplicableMatch(package.ApplicabilityFilter,
-                    MachineInfo, AppsAndTags) as global::Evritra.Modern.CoreTypes.Models.Filter;
+                    MachineInfo, AppsAndTags);
 
                 if (firstMatch != null && !string.IsNullOrEmpty(firstMatch.Value))
                 {
@@ -77,7 +77,7 @@ namespace Evritra.VantageService.InstallerHelper.Services
         {
             // A brand or enclosure name that has no matching enum value leaves the enum's default
             // value.
-            Enum.TryParse(smb.Brand.ToString(), out Evritra.Modern.CoreTypes.Contracts.SystemInformation.BrandType brandType);
+            Enum.TryParse(smb.Brand.ToString(), out BrandType brandType);
             Enum.TryParse(smb.EvritraEnclosureType.ToString(), out EnclosureType enclosureType);
 
             return new MachineInformation
