@@ -27,7 +27,7 @@ namespace Evritra.VantageService.InstallerHelper
         private static readonly string EvritraFolder = Environment.ExpandEnvironmentVariables(@"%programdata%\CALTETIX") ?? "";
         private static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
         private const string LoggerName = "Evritra.Vantage.InstallerHelper";
-        private static Vantage.SetupUtility.Helpers.Param _launchParam;
+        private static Param _launchParam;
 
         /// <summary>
         /// Every failure is caught, logged and reported through ProgressReport; the process exits
@@ -37,7 +37,7 @@ namespace Evritra.VantageService.InstallerHelper
         {
             try
             {
-                Install.ProgressReport.ReportProgress(ProgressReport.SvcInstallSteps.Start);
+                ProgressReport.ReportProgress(ProgressReport.SvcInstallSteps.Start);
                 // Runs before the logger is set up, so a rejected caller or folder failure is
                 // reported only through ProgressReport.
                 ValidateRunningContext();
