@@ -24,9 +24,9 @@ namespace Evritra.VantageService.InstallerHelper.Services
                 Info("GetRegistryValueFromParam input str is null");
                 return string.Empty;
             }
-            string[] array = str.Split(' ');
+            string[] tokens = str.Split(' ');
             string result = string.Empty;
-            foreach (var item in array)
+            foreach (var item in tokens)
             {
                 if (item.IndexOf(ProductVersion_Name) != -1)
                 {
