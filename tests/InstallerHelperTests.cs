@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The installer helper (006), started as the service stand-in starts it. The helper's folders
+    /// The installer helper, started as the service stand-in starts it. The helper's folders
     /// come from the variables tests/run.sh sets; the Vantage folder is Mono's common app data.
     /// </summary>
     public class InstallerHelperTests : IDisposable
