@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The SmartChargePlus helpers (007), driven as the add-in drives them.
+    /// The SmartChargePlus helpers, driven as the add-in drives them.
     /// </summary>
     public class SmartChargePlusTests
     {

@@ -1,4 +1,4 @@
-// Stand-ins for the Windows facilities the SmartChargePlus helpers (007) wrap: the console session
+// Stand-ins for the Windows facilities the SmartChargePlus helpers wrap: the console session
 // (WTSGetActiveConsoleSessionId: the session this process runs in), starting a program in the user's
 // session (through the vendor's process launcher), and Windows' Modern Standby usage record, which
 // does not exist here (no standby session is recorded, so the rate is 0).
