@@ -644,15 +644,15 @@ namespace SmartChargePlus.Helper
                 double c_move_threshold = ObjectManager.GeSmartchargeConfigInstance().c_move_threshold;
                 double c_morning_activities_decision_count = ObjectManager.GeSmartchargeConfigInstance().c_morning_activities_decision_count;
                 double c_evening_activities_decision_count = ObjectManager.GeSmartchargeConfigInstance().c_evening_activities_decision_count;
-                var dayatdds = networkResults.Where(x => x.dayType == true).ToList();
+                var dayNetworks = networkResults.Where(x => x.dayType == true).ToList();
                 var nightNetworks = networkResults.Where(x => x.dayType == false).ToList();
-                var dayBases = dayatdds.Where(x => x.baseType == true).ToList();
-                var dayOuts = dayatdds.Where(x => x.baseType == false).ToList();
+                var dayBases = dayNetworks.Where(x => x.baseType == true).ToList();
+                var dayOuts = dayNetworks.Where(x => x.baseType == false).ToList();
                 var nightBases = nightNetworks.Where(x => x.baseType == true).ToList();
                 var nightOuts = nightNetworks.Where(x => x.baseType == false).ToList();
-                if (dayatdds.Count() == 0 && nightNetworks.Count() == 0)
+                if (dayNetworks.Count() == 0 && nightNetworks.Count() == 0)
                 {
-                    LogUtil.Logger.Info(string.Format("FindWorkAndMoveDataMax reverse:{0},  No Enough DayNetwork (dayNetworkResults:{1}) Or NightNetwork  (nightNetworksResult:{2}) Data.", reverse, dayatdds.Count(), nightNetworks.Count()));
+                    LogUtil.Logger.Info(string.Format("FindWorkAndMoveDataMax reverse:{0},  No Enough DayNetwork (dayNetworkResults:{1}) Or NightNetwork  (nightNetworksResult:{2}) Data.", reverse, dayNetworks.Count(), nightNetworks.Count()));
                     return isMove;
                 }
 
@@ -718,7 +718,7 @@ namespace SmartChargePlus.Helper
                         allMoveCountArray = AddArrays(allMoveCountArray, item.moveCountArray);
                         LogUtil.Logger.Info(string.Format("FindWorkAndMoveDataMax NetId {0} MoveData at [{1}]\n", item.netId, string.Join(" , ", item.moveCountArray)));
                     }
-                    foreach (var item in dayatdds)
+                    foreach (var item in dayNetworks)
                     {
                         allStaticCountArray = AddArrays(allStaticCountArray, item.staticCountArray);
                     }
