@@ -1329,11 +1329,11 @@ namespace SmartChargePlus.Helper
                 else
                 {
                     // This count is of AllFullCharge days.
-                    int allClimpingCount = modes.Where(x => x == UserMode.AllFullCharge).Count();
+                    int allFullCount = modes.Where(x => x == UserMode.AllFullCharge).Count();
                     int moreFullCount = modes.Where(x => x == UserMode.MoreFullCharge).Count();
                     int lessFullCount = modes.Where(x => x == UserMode.LessFullCharge).Count();
 
-                    if (allClimpingCount > 0)
+                    if (allFullCount > 0)
                     {
                         if (lowUsage)
                         {
