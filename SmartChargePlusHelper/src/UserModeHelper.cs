@@ -232,15 +232,15 @@ namespace SmartChargePlus.Helper
             var userModeTimer = RegistryHelperEx.GetMachineRegItemVal<string>(Constant.SMARTCHARGE_PATH + "\\" + Constant.USER_MODE, Constant.USER_MODE_TIMER);
             if (!string.IsNullOrEmpty(userModeTimer))
             {
-                UserModeTimer cmdList = JsonConvert.DeserializeObject<UserModeTimer>(userModeTimer);
+                UserModeTimer modeTimer = JsonConvert.DeserializeObject<UserModeTimer>(userModeTimer);
                 // Days counts whole days between two dates with no time part, so a timer date of
                 // the 1st first passes on the 9th (8 > 7), not the 8th.
-                if ((DateTime.Now.Date - cmdList.timer).Days > 7)
+                if ((DateTime.Now.Date - modeTimer.timer).Days > 7)
                 {
 
                     // A dialogType outside 1 to 3 matches no case, so no dialog is shown and the
                     // timer entry stays as it is.
-                    switch (cmdList.dialogType)
+                    switch (modeTimer.dialogType)
                     {
                         case 1:
                             SmartChargeHelper.ShowSmartChargeDialog("SmartCharge2", "1");
