@@ -25,10 +25,10 @@ namespace SmartChargePlus.Helper
             {
                 foreach (TemporaryUserMode cs in query)
                 {
-                    int tt = (int)cs.inferDate.DayOfWeek;
+                    int dayOfWeek = (int)cs.inferDate.DayOfWeek;
                     // Days index Sunday = 0 through Saturday = 6; a later entry for the same
                     // weekday replaces an earlier one, so the order of query decides the result.
-                    weeks[tt] = (int)cs.userMode;
+                    weeks[dayOfWeek] = (int)cs.userMode;
                 }
             }
             catch (Exception ex)
