@@ -289,7 +289,7 @@ namespace SmartChargePlus.Helper
                     // count divided by all_day.
                     int week_count = networkResults.SelectMany(v => v.dayDatas.Where(x => x.recordDate.Date <= checkDate && x.times.Sum() > 0)).GroupBy(v => v.recordDate.Date).Count();
                     // Example: 14 seen dates over all_day 20 give an active rate of 0.7.
-                    active_rate = (double)week_count / (double)all_day;
+                    active_rate = (double)week_count / all_day;
                     last_active_rate = active_rate;
                 }
                 else
