@@ -94,9 +94,9 @@ namespace SmartChargePlus.Helper
             //判断是窗口1，2
             if (userMode == UserMode.LessFullCharge)
             {
-                // Only the literal 3 is tested here; when "recommend" already holds 3, nothing is
+                // When "recommend" already holds LessFullCharge (3), nothing is
                 // written, so the timer, mode, recommend and choice all keep their earlier values.
-                if (recommend != 3)
+                if (recommend != (int)UserMode.LessFullCharge)
                 {
                     //判断recommend是窗口一时,除USER_MODE_TIMER，其他信息更改
                     RegistryHelperEx.SetMachineSmartChargeItemValEx(Constant.USER_MODE, Constant.USER_MODE_TIMER, JsonConvert.SerializeObject(userModeTimer), RegistryValueKind.String);
