@@ -148,32 +148,32 @@ namespace SmartChargePlus.Helper
 
             if (!string.IsNullOrEmpty(weeks))
             {
-                List<UserMode> cmdList = JsonConvert.DeserializeObject<List<UserMode>>(weeks);
-                for (int i = 0; i < cmdList.Count(); i++)
+                List<UserMode> weekModes = JsonConvert.DeserializeObject<List<UserMode>>(weeks);
+                for (int i = 0; i < weekModes.Count(); i++)
                 {
                     // A 0 entry is left alone, so days without a mode stay empty whatever the user
                     // picks.
-                    if(cmdList[i] != 0)
+                    if(weekModes[i] != 0)
                     {
                         // Full and less-full choices replace every set day; any other choice keeps
                         // AllClimping days and replaces the rest.
                         if (userMode == UserMode.LessFullCharge || userMode == UserMode.AllFullCharge)
                         {
-                            cmdList[i] = userMode;
+                            weekModes[i] = userMode;
                         }
-                        else if (cmdList[i] == UserMode.AllClimping)
+                        else if (weekModes[i] == UserMode.AllClimping)
                         {
                             continue;
                         }
                         else
                         {
-                            cmdList[i] = userMode;
+                            weekModes[i] = userMode;
                         }
                     }
                 }
 
                 // The whole list is written back even when nothing in it changed.
-                RegistryHelperEx.SetMachineSmartChargeItemValEx(Constant.USER_MODE, "weeks", JsonConvert.SerializeObject(cmdList), RegistryValueKind.String);
+                RegistryHelperEx.SetMachineSmartChargeItemValEx(Constant.USER_MODE, "weeks", JsonConvert.SerializeObject(weekModes), RegistryValueKind.String);
             }
 
             // Runs after the registry writes so the settings are built from the new mode and
