@@ -407,17 +407,17 @@ namespace SmartChargePlus.Helper
                     bool isReverse = false;
                     double allStaticCount = 0.0;
                     double allMeanTime = 0.0;
-                    foreach (var chargeMetrixList in networkResults)
+                    foreach (var networkResult in networkResults)
                     {
-                        allStaticCount += chargeMetrixList.staticCount;
+                        allStaticCount += networkResult.staticCount;
                     }
-                    foreach (var chargeMetrixList in networkResults)
+                    foreach (var networkResult in networkResults)
                     {
                         // Networks with no weight are skipped. Their meanTime may be NaN and would
                         // otherwise spoil the sum.
-                        if (chargeMetrixList.staticCount != 0)
+                        if (networkResult.staticCount != 0)
                         {
-                            allMeanTime += (chargeMetrixList.staticCount / allStaticCount) * chargeMetrixList.meanTime;
+                            allMeanTime += (networkResult.staticCount / allStaticCount) * networkResult.meanTime;
                         }
                     }
                     // The night window closes at its end hour plus 24 because night times run past
