@@ -41,11 +41,11 @@ namespace StartMenuScanner.StoreScanner
 
         void ScanApps()
         {
-            List<Windows.ApplicationModel.Package> nrs = FindPackagesForCurrentUser();
+            List<Windows.ApplicationModel.Package> packages = FindPackagesForCurrentUser();
 
             // When no packages are found or the lookup failed, the previous _apps list is kept
             // rather than cleared.
-            if (nrs != null && nrs.Count > 0)
+            if (packages != null && packages.Count > 0)
             {
                 if (_apps == null)
                 {
@@ -53,7 +53,7 @@ namespace StartMenuScanner.StoreScanner
                 }
                 _apps.Clear();
 
-                foreach (Windows.ApplicationModel.Package p in nrs)
+                foreach (Windows.ApplicationModel.Package p in packages)
                 {
                     try
                     {
