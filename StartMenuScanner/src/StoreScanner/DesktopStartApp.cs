@@ -589,7 +589,7 @@ namespace StartMenuScanner.StoreScanner
 
         private static List<Windows.ApplicationModel.Package> FindPackagesForCurrentUser()
         {
-            var Awf = new Windows.Management.Deployment.PackageManager();
+            var packageManager = new Windows.Management.Deployment.PackageManager();
             List<Windows.ApplicationModel.Package>  AppList = null;
 
             try
@@ -601,7 +601,7 @@ namespace StartMenuScanner.StoreScanner
                 string userSid = currentUser.User.ToString();
 
                 //find the APP which are installed for self
-                AppList = Awf.FindPackagesForUser(userSid).ToList();
+                AppList = packageManager.FindPackagesForUser(userSid).ToList();
             }
             catch (Exception ex)
             {
