@@ -468,10 +468,10 @@ namespace StartMenuScanner.StoreScanner
                                 // whole manifest, not just under this extension. msixmanagerList
                                 // prevents the same path from being added twice.
                                 XmlNodeList Executables = manifestDoc.SelectNodes("//*[@Executable]");
-                                foreach (XmlNode Executable2 in Executables)
+                                foreach (XmlNode executableNode in Executables)
                                 {
-                                    var Executable3 = Executable2.Attributes["Executable"]?.InnerText ?? "No Value";
-                                    var msixmanager = Path.Combine(installLocation, Executable3);
+                                    var executablePath = executableNode.Attributes["Executable"]?.InnerText ?? "No Value";
+                                    var msixmanager = Path.Combine(installLocation, executablePath);
                                     if (!msixmanagerList.Contains(msixmanager))
                                     {
                                         msixmanagerList.Add(msixmanager);
