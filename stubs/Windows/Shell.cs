@@ -9,7 +9,7 @@ namespace StartMenuScanner.StartMenuScanner
 {
     public static class SystemIcon
     {
-        public static Icon GetIcon1(string fileName, int iconIndex) => null;
+        public static Icon GetIconByIndex(string fileName, int iconIndex) => null;
 
         public static Icon GetIcon(string fileName, bool smallIcon) => null;
 

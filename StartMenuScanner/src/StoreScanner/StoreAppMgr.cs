@@ -173,7 +173,7 @@ namespace StartMenuScanner.StoreScanner
             try
             {
                 // Three lookups are tried in turn, each only when the one before returned null.
-                icon = SystemIcon.GetIcon1(fileName, iconIndex);
+                icon = SystemIcon.GetIconByIndex(fileName, iconIndex);
                 if (icon == null)
                 {
                     icon = Icon.ExtractAssociatedIcon(fileName);
