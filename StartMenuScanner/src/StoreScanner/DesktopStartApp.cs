@@ -230,7 +230,7 @@ namespace StartMenuScanner.StoreScanner
                             // The parse result is not checked. A non-numeric State leaves state at
                             // 0, which counts as disabled. Only a State of exactly 2 counts as
                             // enabled.
-                            var setParseResult = int.TryParse(stateValue.ToString(), out int state);
+                            int.TryParse(stateValue.ToString(), out int state);
                             if (state == 2)
                             {
                                 isAutoStartUp = true;
@@ -267,7 +267,7 @@ namespace StartMenuScanner.StoreScanner
                     // The per-user startup folder lies under the user profile and the common one
                     // under ProgramData. This check picks which hive holds the
                     // StartupApproved\StartupFolder state.
-                    bool isHKCU = folderPath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ? true : false;
+                    bool isHKCU = folderPath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 
                     foreach (var file in Directory.GetFiles(folderPath))
                     {
@@ -489,7 +489,7 @@ namespace StartMenuScanner.StoreScanner
                                 }
                                 if (startupTask.Attributes["TaskId"] != null)
                                 {
-                                    taskId = startupTask.Attributes["TaskId"].Value.Trim().ToString();
+                                    taskId = startupTask.Attributes["TaskId"].Value.Trim();
                                 }
                             }
                             //obtain the main file path.
