@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The start-menu scanner (008), started as the service stand-in starts it.
+    /// The start-menu scanner, started as the service stand-in starts it.
     /// </summary>
     public class StartMenuScannerTests : IDisposable
     {
