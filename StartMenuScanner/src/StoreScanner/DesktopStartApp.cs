@@ -379,7 +379,7 @@ namespace StartMenuScanner.StoreScanner
         public static List<AppInfo> UWPDesktopExtensionStartup()
         {
             List<AppInfo> appInfoList = new List<AppInfo>();
-            List<AppInfo> appInfoList2 = new List<AppInfo>();
+            List<AppInfo> distinctAppInfoList = new List<AppInfo>();
             HashSet<string> exePathSet = new HashSet<string>();
             var packageManager = new Windows.Management.Deployment.PackageManager();
 
@@ -576,7 +576,7 @@ namespace StartMenuScanner.StoreScanner
                         exePathSet.Add(appInfoItem.ExePath);
                         appInfoItem.Enabled = IsUwpAutoStartUpEnable(true, $"{appInfoItem.FamilyName}\\{appInfoItem.TaskId}");
                         if (!appInfoItem.Enabled) appInfoItem.Enabled = IsUwpAutoStartUpEnable(false, $"{appInfoItem.FamilyName}\\{appInfoItem.TaskId}");
-                        appInfoList2.Add(appInfoItem);
+                        distinctAppInfoList.Add(appInfoItem);
                     }                   
                 }
             }
@@ -584,7 +584,7 @@ namespace StartMenuScanner.StoreScanner
             {
                 Logging.Logger.Log(Logging.Logger.LogSeverity.Error, "UWPDesktopExtensionStartup error info: " + ex.ToString());
             }
-            return appInfoList2;
+            return distinctAppInfoList;
         }
 
         private static List<Windows.ApplicationModel.Package> FindPackagesForCurrentUser()
