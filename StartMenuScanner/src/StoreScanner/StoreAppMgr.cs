@@ -166,7 +166,7 @@ namespace StartMenuScanner.StoreScanner
                 return false;
             }
 
-            bool b = false;
+            bool saved = false;
             Bitmap bitmap = null;
             Graphics graphics = null;
             Icon icon = null;
@@ -192,7 +192,7 @@ namespace StartMenuScanner.StoreScanner
                 graphics.DrawIcon(icon, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                 bitmap.Save(pngName, System.Drawing.Imaging.ImageFormat.Png);
 
-                b = true;
+                saved = true;
             }
             catch (Exception e)
             {
@@ -208,7 +208,7 @@ namespace StartMenuScanner.StoreScanner
                     icon.Dispose();
             }
 
-            return b;
+            return saved;
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace StartMenuScanner.StoreScanner
                 return false;
             }
 
-            bool b = false;
+            bool saved = false;
             Bitmap bitmap = null;
             Graphics graphics = null;
             try
@@ -237,7 +237,7 @@ namespace StartMenuScanner.StoreScanner
                     graphics.DrawIcon(icon, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                     bitmap.Save(pngName, System.Drawing.Imaging.ImageFormat.Png);
 
-                    b = true;
+                    saved = true;
                 }
             }
             catch (Exception e)
@@ -252,7 +252,7 @@ namespace StartMenuScanner.StoreScanner
                     graphics.Dispose();
             }
 
-            return b;
+            return saved;
         }
 
         /// <summary>
